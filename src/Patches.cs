@@ -134,7 +134,7 @@ namespace SecondHoe
                 }
                 if (edit != null && stripMode)
                 {
-                    string strip = Trim.Run(__instance, shape, edit.Pieces);
+                    string strip = Trim.Run(__instance, shape, edit.Pieces, 0);
                     if (strip != null)
                         result += ", " + strip;
                 }
@@ -142,7 +142,7 @@ namespace SecondHoe
                 {
                     // Reached whenever no strip trim ran, which includes a strip click that got no
                     // edit. The number of trim pieces Clean removed is appended to the message.
-                    int cleaned = Trim.Clean(shape);
+                    int cleaned = Trim.Clean(shape, false, 0f);
                     if (cleaned > 0)
                         result += $", {cleaned} trim removed";
                 }

@@ -133,12 +133,13 @@ public sealed class Plugin : BaseUnityPlugin
 	// Whether the key is allowed and held; a fresh press clears its scrolled flag.
 	private static bool Held(bool allowed, ConfigEntry<KeyboardShortcut> key, ref bool scrolled)
 	{
+		// Resetting only on the press frame means one wheel turn during a hold blocks that hold's
+		// release toggle, but not the next one; it is reset even where the key isn't allowed, so a
+		// flag left from another tool doesn't swallow this release.
+		if (key.Value.IsDown()) scrolled = false;
 		// An unbound key (None) never counts as held, so its wheel branch and release toggle stay
 		// inactive.
 		if (!allowed || key.Value.MainKey == KeyCode.None) return false;
-		// Resetting only on the press frame means one wheel turn during a hold blocks that hold's
-		// release toggle, but not the next one.
-		if (key.Value.IsDown()) scrolled = false;
 		// IsPressed stays true for the whole hold, so the caller can route wheel notches to this
 		// key on every frame until release.
 		return key.Value.IsPressed();
@@ -474,20 +475,20 @@ public sealed class Plugin : BaseUnityPlugin
 		// past the last one turns it off.
 		if (ToggleKey.Value.IsDown())
 		{
-			// Turning on after cycling off first moves to the next tool with put: true, because
-			// cycling off left no hoe mode selected.
+			// Turning on after cycling off selects the first hoe mode again (fromStart: true),
+			// because cycling off went past the last one.
 			if (!Active)
 			{
 				Active = true;
-				if (cycledOff) Shape.NextTool(player, wrap: true, put: true);
+				if (cycledOff) Shape.NextTool(player, select: true, fromStart: true);
 				cycledOff = false;
 				player.Message(MessageHud.MessageType.TopLeft, $"2ndHoe on ({SizeText()})");
 			}
 			else
 			{
-				// With wrap: true, NextTool returns None after the last mode. That path turns
+				// NextTool returns None after the last mode. That path turns
 				// 2ndHoe off and sets cycledOff, so the next press on re-selects a mode.
-				var now = Shape.NextTool(player, wrap: true, put: false);
+				var now = Shape.NextTool(player, select: true);
 				if (now == Tool.None)
 				{
 					Active = false;

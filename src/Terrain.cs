@@ -140,7 +140,7 @@ namespace SecondHoe
             internal int Capped;
             internal float MaxCut;
             internal float MaxFill;
-            internal readonly List<(Vector3, float)> Points = new List<(Vector3, float)>();
+            internal readonly List<(Vector3 point, float change)> Points = new List<(Vector3 point, float change)>();
             internal readonly List<(Heightmap, int)> Where = new List<(Heightmap, int)>();
             internal readonly List<(Heightmap, int, Color)> Paint = new List<(Heightmap, int, Color)>();
         }

@@ -211,10 +211,10 @@ internal static class Trim
     internal static string Name(TrimMaterial m) => Specs.TryGetValue(m, out Spec s) ? s.Name : "off";
 
     /// <summary>
-    /// Trim is laid only with a nonzero material, the Spread brush, and the Path or Pave tool.
+    /// Trim is laid only with a nonzero material, the Rectangle brush, and the Path or Pave tool.
     /// </summary>
     internal static bool Applies(Tool tool) =>
-        (int)Plugin.TrimMaterial.Value != 0 && Plugin.Brush.Value == Fill.Spread
+        (int)Plugin.TrimMaterial.Value != 0 && Plugin.Brush.Value == BrushShape.Rectangle
         && tool is Tool.Path or Tool.Pave;
 
     /// <summary>
