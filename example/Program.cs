@@ -1,0 +1,135 @@
+// The host: does the mod loader's and the game's part for the plugin. It builds the stand-in
+// world, loads the plugin as the loader does, then turns a script of player input (a file named
+// on the command line, or standard input) into frames, printing each message the plugin shows
+// and what the inspection lines ask for.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+static class Program
+{
+    const float FrameTime = 0.02f;
+    static Player player;
+    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+    static int Main(string[] args)
+    {
+        string config = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "2ndhoe-" + Guid.NewGuid().ToString("N"));
+        player = World.Build();
+        Load(config);
+        Frame();
+        TextReader script = args.Length > 0 && args[0] != "-" ? new StreamReader(args[0]) : System.Console.In;
+        for (string line; (line = script.ReadLine()) != null;)
+        {
+            string[] w = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) continue;
+            try { Run(w); }
+            catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException)
+            {
+                System.Console.WriteLine($"? {line}: {e.Message}");
+            }
+        }
+        return 0;
+    }
+
+    // As the loader: each plugin class of the assembly gets a GameObject of its own and joins the
+    // loader's list; its config file goes in the config folder.
+    static void Load(string config)
+    {
+        Paths.ConfigPath = config;
+        foreach (Type type in typeof(SecondHoe.Plugin).Assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
+        {
+            var plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
+            Chainloader.PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Instance = plugin };
+        }
+    }
+
+    static float F(string s) => float.Parse(s, Inv);
+    static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+
+    static void Frame()
+    {
+        Engine.Frame(FrameTime);
+        foreach ((MessageHud.MessageType type, string text) in MessageHud.Shown) System.Console.WriteLine($"[{type}] {text}");
+        MessageHud.Shown.Clear();
+    }
+
+    static void Tap(KeyCode key)
+    {
+        Input.Press(key);
+        Frame();
+        Input.Release(key);
+        Frame();
+    }
+
+    static void Run(string[] w)
+    {
+        switch (w[0])
+        {
+            case "press": Tap(Key(w[1])); break;
+            case "hold": Input.Press(Key(w[1])); Frame(); break;
+            case "release": Input.Release(Key(w[1])); Frame(); break;
+            case "wheel": Input.Scroll(w[1] == "up" ? 0.1f : -0.1f); Frame(); break;
+            case "click": Tap(KeyCode.Mouse0); break;
+            case "use": Tap(KeyCode.E); break;
+            case "remove": Tap(KeyCode.Mouse1); break;
+            case "stand":
+                player.transform.position = Ground(F(w[1]), F(w[2]));
+                World.Look(player, GameCamera.instance, null);
+                Frame();
+                break;
+            case "aim":
+                player.Aim = Ground(F(w[1]), F(w[2]));
+                World.Look(player, GameCamera.instance, null);
+                Frame();
+                break;
+            case "face":
+                player.LookYaw = F(w[1]);
+                player.FaceLookDirection();
+                Frame();
+                break;
+            case "camera": World.Look(player, GameCamera.instance, F(w[1])); Frame(); break;
+            case "wait":
+                int frames = w[1].EndsWith("s") ? Mathf.RoundToInt(F(w[1].TrimEnd('s')) / FrameTime) : int.Parse(w[1]);
+                for (int i = 0; i < frames; i++) Frame();
+                break;
+            case "height": Height(F(w[1]), F(w[2])); break;
+            case "grid":
+                for (float z = F(w[2]) - F(w[3]); z <= F(w[2]) + F(w[3]); z++)
+                    for (float x = F(w[1]) - F(w[3]); x <= F(w[1]) + F(w[3]); x++) Height(x, z);
+                break;
+            case "config": System.Console.Write(File.ReadAllText(Path.Combine(Paths.ConfigPath, SecondHoe.Plugin.PluginGuid + ".cfg"))); break;
+            case "objects": Objects(Ground(F(w[1]), F(w[2])), w.Length > 3 ? F(w[3]) : 5f); break;
+            case "window": System.Console.WriteLine("window: " + string.Join(" | ", GUILayout.Drawn).Replace(" | \n | ", " / ").Replace(" | \n", "")); break;
+            default: throw new ArgumentException("unknown line");
+        }
+    }
+
+    static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+
+    // The ground height at a whole-metre point and its paint.
+    static void Height(float x, float z)
+    {
+        var p = new Vector3(x, 0f, z);
+        Heightmap h = Heightmap.FindHeightmap(p);
+        Vector3 o = h.transform.position;
+        int i = (Mathf.RoundToInt(z - o.z) + h.m_width / 2) * (h.m_width + 1) + Mathf.RoundToInt(x - o.x) + h.m_width / 2;
+        Color c = h.GetPaint(i);
+        System.Console.WriteLine(string.Format(Inv, "height {0} {1}: {2:0.000} paint {3:0.00} {4:0.00} {5:0.00}", x, z, ZoneSystem.instance.GetGroundHeight(p), c.r, c.g, c.b));
+    }
+
+    static void Objects(Vector3 at, float radius)
+    {
+        foreach (GameObject go in GameObject.All.Where(g => g.GetComponent<ZNetView>() is { } v && v.IsValid() && Vector3.Distance(g.transform.position, at) <= radius))
+        {
+            Vector3 e = go.transform.rotation.eulerAngles;
+            System.Console.WriteLine(string.Format(Inv, "object {0} at {1:0.00} {2:0.00} {3:0.00} yaw {4:0} {5}", Utils.GetPrefabName(go.name),
+                go.transform.position.x, go.transform.position.y, go.transform.position.z, e.y, go.GetComponent<ZNetView>().GetZDO().Dump()));
+        }
+    }
+}

@@ -1,0 +1,126 @@
+// The stand-in world, the game's part: terrain tiles with a flat part, a hill and a slope across,
+// the game's managers, the item database, the local player with the hoe out, and what the jobs
+// need around them (a ward, a piece to aim through). Built by the host before the plugin loads.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class World
+{
+    public const float Base = 30f;
+    public static readonly Vector3 WardAt = new(-100f, 0f, -100f);
+    public static readonly Vector3 WallAt = new(20f, 0f, -20f);
+
+    // Flat around the start; a hill rising along +z from z 20 (past 20 degrees beyond z 56);
+    // west of x -40 the ground falls away across.
+    public static float Ground(float x, float z)
+    {
+        float h = Base;
+        if (z > 20f) h += z < 80f ? 0.005f * (z - 20f) * (z - 20f) : 18f + 0.6f * (z - 80f);
+        if (x < -40f) h += 0.15f * (x + 40f);
+        return h;
+    }
+
+    static GameObject Prefab(string name, int layer = 0) => new(name, true) { layer = layer };
+
+    static T Manager<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+
+    static ItemDrop Item(string prefab, string token, string word)
+    {
+        GameObject go = Prefab(prefab, LayerMask.NameToLayer("item"));
+        go.AddComponent<ZNetView>();
+        go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+        ItemDrop item = go.AddComponent<ItemDrop>();
+        item.m_itemData.m_shared.m_name = token;
+        item.m_itemData.m_dropPrefab = go;
+        Localization.instance.Words[token] = word;
+        ObjectDB.instance.m_items.Add(go);
+        ZNetScene.instance.m_prefabs.Add(go);
+        return item;
+    }
+
+    static GameObject TerrainPiece(string name, TerrainOp op, params Piece.Requirement[] cost)
+    {
+        GameObject go = Prefab(name);
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = "$piece_" + name;
+        piece.m_resources = cost;
+        TerrainOp added = go.AddComponent<TerrainOp>();
+        (added.m_raise, added.m_level, added.m_reset, added.m_paint) = (op.m_raise, op.m_level, op.m_reset, op.m_paint);
+        return go;
+    }
+
+    public static Player Build()
+    {
+        Manager<ZNet>("ZNet");
+        Manager<ZNetScene>("ZNetScene");
+        Manager<ZoneSystem>("ZoneSystem");
+        Manager<ClutterSystem>("ClutterSystem");
+        Manager<ObjectDB>("ObjectDB");
+        Manager<Game>("Game");
+        Manager<Chat>("Chat");
+
+        for (int tx = -2; tx <= 2; tx++)
+            for (int tz = -2; tz <= 2; tz++)
+            {
+                var tile = new GameObject($"Terrain {tx},{tz}");
+                tile.layer = LayerMask.NameToLayer("terrain");
+                tile.transform.position = new Vector3(tx * 64f, 0f, tz * 64f);
+                tile.AddComponent<Heightmap>().Build(Ground);
+            }
+        ClutterSystem.instance.ResetGrass(Vector3.zero, 40f);
+
+        ItemDrop stone = Item("Stone", "$item_stone", "Stone");
+        ItemDrop wood = Item("Wood", "$item_wood", "Wood");
+        GameObject hoeTable = Prefab("_HoePieceTable");
+        PieceTable table = hoeTable.AddComponent<PieceTable>();
+        Color dirt = Heightmap.m_paintMaskDirt;
+        table.m_pieces.AddRange(new List<GameObject>
+        {
+            TerrainPiece("mud_road_v2", new TerrainOp { m_level = true, m_paint = dirt }),
+            TerrainPiece("raise_v2", new TerrainOp { m_raise = 0.5f }, new Piece.Requirement { m_resItem = stone, m_amount = 2 }),
+            TerrainPiece("path_v2", new TerrainOp { m_paint = dirt }),
+            TerrainPiece("paved_road_v2", new TerrainOp { m_level = true, m_paint = Heightmap.m_paintMaskPaved }, new Piece.Requirement { m_resItem = stone, m_amount = 2 }),
+            TerrainPiece("remove_terrain_modifications", new TerrainOp { m_reset = true }),
+        });
+        ItemDrop hoe = Item("Hoe", "$item_hoe", "Hoe");
+        hoe.m_itemData.m_shared.m_buildPieces = table;
+        ItemDrop cultivator = Item("Cultivator", "$item_cultivator", "Cultivator");
+        cultivator.m_itemData.m_shared.m_buildPieces = Prefab("_CultivatorPieceTable").AddComponent<PieceTable>();
+
+        // A ward the player has no access to, and a wall piece standing on the flat.
+        GameObject ward = new("guard_stone") { layer = LayerMask.NameToLayer("piece") };
+        ward.transform.position = WardAt + Vector3.up * Ground(WardAt.x, WardAt.z);
+        ward.AddComponent<ZNetView>();
+        ward.AddComponent<Piece>().SetCreator(2L, "");
+        ward.AddComponent<PrivateArea>();
+        GameObject wall = new("wood_wall_roof") { layer = LayerMask.NameToLayer("piece") };
+        wall.transform.position = WallAt + Vector3.up * (Ground(WallAt.x, WallAt.z) + 1f);
+        wall.AddComponent<ZNetView>();
+        wall.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
+        wall.AddComponent<Piece>().SetCreator(1L, "");
+
+        var camera = Manager<GameCamera>("GameCamera");
+        GameObject body = new("Player") { layer = LayerMask.NameToLayer("character") };
+        body.transform.position = new Vector3(0f, Ground(0f, 0f), 0f);
+        body.AddComponent<ZNetView>();
+        body.AddComponent<ZSyncAnimation>();
+        Player player = body.AddComponent<Player>();
+        foreach (ItemDrop item in new[] { hoe, stone, wood })
+        {
+            var data = new ItemDrop.ItemData { m_shared = item.m_itemData.m_shared, m_dropPrefab = item.gameObject, m_stack = item == hoe ? 1 : 50 };
+            player.GetInventory().AddItem(data);
+            player.m_knownMaterials.Add(item.m_itemData.m_shared.m_name);
+        }
+        player.EquipItem(player.GetInventory().m_inventory[0]);
+        Look(player, camera, null);
+        return player;
+    }
+
+    // The camera at the player's eye, turned toward the aimed point (or along a yaw).
+    public static void Look(Player player, GameCamera camera, float? yaw)
+    {
+        Vector3 eye = player.transform.position + Vector3.up * 1.7f;
+        Vector3 dir = yaw is { } y ? Quaternion.Euler(0f, y, 0f) * Vector3.forward : player.Aim is { } aim ? aim - eye : player.GetLookDir();
+        camera.transform.SetPositionAndRotation(eye, Quaternion.LookRotation(dir));
+    }
+}
