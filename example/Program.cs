@@ -106,8 +106,36 @@ static class Program
             case "config": System.Console.Write(File.ReadAllText(Path.Combine(Paths.ConfigPath, SecondHoe.Plugin.PluginGuid + ".cfg"))); break;
             case "objects": Objects(Ground(F(w[1]), F(w[2])), w.Length > 3 ? F(w[3]) : 5f); break;
             case "window": System.Console.WriteLine("window: " + string.Join(" | ", GUILayout.Drawn).Replace(" | \n | ", " / ").Replace(" | \n", "")); break;
+            case "button": System.Console.WriteLine($"button {w[1]}: {ZInput.GetButton(w[1])}"); break;
+            case "ghost":
+                Vector3 g = SecondHoe.Shape.Ghost(player).transform.position;
+                System.Console.WriteLine(string.Format(Inv, "ghost at {0:0.00} {1:0.00} {2:0.00}", g.x, g.y, g.z));
+                break;
+            case "player":
+                System.Console.WriteLine(string.Format(Inv, "player stamina {0:0} crouching {1} rotation {2} stone {3}", player.m_stamina, player.Crouching,
+                    player.PlaceRotation, player.GetInventory().CountItems("$item_stone")));
+                break;
+            case "newworld":
+                UnityEngine.Object.Destroy(ZNet.instance.gameObject);
+                new GameObject("ZNet").AddComponent<ZNet>();
+                Frame();
+                break;
+            case "preview": Preview(); break;
             default: throw new ArgumentException("unknown line");
         }
+    }
+
+    // What the preview shows: its lines, its mesh and the forecast behind them.
+    static void Preview()
+    {
+        GameObject host = UnityEngine.Object.FindObjectOfType<SecondHoe.Preview>()?.gameObject;
+        if (!host) { System.Console.WriteLine("preview: none"); return; }
+        LineRenderer outline = host.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault();
+        Mesh mesh = host.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh).FirstOrDefault(m => m);
+        SecondHoe.Terrain.Forecast f = SecondHoe.Preview.Forecast;
+        System.Console.WriteLine(string.Format(Inv, "preview: shape {0}, outline {1} points, mesh {2} vertices, forecast {3} points, cut {4:0.00}, fill {5:0.00}, ghost {6}",
+            SecondHoe.Preview.Current != null, outline && outline.enabled ? outline.positionCount : 0, mesh ? mesh.vertexCount : 0,
+            f?.Points.Count ?? 0, f?.MaxCut ?? 0f, f?.MaxFill ?? 0f, SecondHoe.TerrainGhost.Active));
     }
 
     static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);

@@ -37,6 +37,9 @@ namespace UnityEngine
             return original is GameObject ? copy : copy.components[go.components.IndexOf((Component)original)];
         }
 
+        public static T FindObjectOfType<T>() where T : Object =>
+            GameObject.All.Where(g => !g.destroyed).SelectMany(g => g.components).OfType<T>().FirstOrDefault(c => c);
+
         public static void Destroy(Object obj)
         {
             if (!obj) return;

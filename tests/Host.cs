@@ -1,0 +1,44 @@
+// Runs the example host, the plugin's start, on a script in a process of its own (the plugin's
+// state is static), with an optional config file written first, and returns what it printed.
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Host
+{
+    public static string Run(string script, string config = null)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "2ndhoe-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        if (config != null) File.WriteAllText(Path.Combine(dir, "prilelin.2ndHoe.cfg"), config);
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" - \"{dir}\"")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        using Process p = Process.Start(start);
+        p.StandardInput.Write(script);
+        p.StandardInput.Close();
+        string output = p.StandardOutput.ReadToEnd();
+        string errors = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0 && !output.Contains("? "), output + errors);
+        return output;
+    }
+
+    // The heights printed by "height" and "grid" lines, in order.
+    public static float[] Heights(string output) =>
+        Regex.Matches(output, @"^height \S+ \S+: (\S+)", RegexOptions.Multiline).Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+
+    // The height lines themselves (height and paint), in order.
+    public static string[] Ground(string output) => output.Split('\n').Where(l => l.StartsWith("height ")).ToArray();
+
+    public static string[] Messages(string output) => output.Split('\n').Where(l => l.StartsWith("[TopLeft]") || l.StartsWith("[Center]")).Select(l => l.Trim()).ToArray();
+}
