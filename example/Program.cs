@@ -115,6 +115,13 @@ static class Program
                 System.Console.WriteLine(string.Format(Inv, "player stamina {0:0} crouching {1} rotation {2} stone {3}", player.m_stamina, player.Crouching,
                     player.PlaceRotation, player.GetInventory().CountItems("$item_stone")));
                 break;
+            case "stamina": player.m_stamina = F(w[1]); break;
+            case "give":
+                string token = "$item_" + w[1].ToLowerInvariant();
+                player.GetInventory().RemoveItem(token, int.MaxValue);
+                if (int.Parse(w[2]) > 0)
+                    player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = ObjectDB.instance.GetItemPrefab(w[1]).GetComponent<ItemDrop>().m_itemData.m_shared, m_stack = int.Parse(w[2]) });
+                break;
             case "newworld":
                 UnityEngine.Object.Destroy(ZNet.instance.gameObject);
                 new GameObject("ZNet").AddComponent<ZNet>();

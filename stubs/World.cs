@@ -16,7 +16,7 @@ public static class World
     {
         float h = Base;
         if (z > 20f) h += z < 80f ? 0.005f * (z - 20f) * (z - 20f) : 18f + 0.6f * (z - 80f);
-        if (x < -40f) h += 0.15f * (x + 40f);
+        if (x < -40f) h += 0.25f * (x + 40f);
         return h;
     }
 
