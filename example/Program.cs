@@ -128,32 +128,48 @@ static class Program
                 Frame();
                 break;
             case "preview": Preview(); break;
+            case "forecast":
+                var at = new Vector3(F(w[1]), 0f, F(w[2]));
+                var near = SecondHoe.Preview.Forecast.Points.OrderBy(q => Mathf.Abs(q.point.x - at.x) + Mathf.Abs(q.point.z - at.z)).First();
+                System.Console.WriteLine(string.Format(Inv, "forecast {0} {1}: {2:0.000}", w[1], w[2], near.point.y));
+                break;
+            case "mesh":
+                (Heightmap mh, int mi) = Vertex(F(w[1]), F(w[2]));
+                (float render, float collision, Color shown) = mh.Shown(mi);
+                System.Console.WriteLine(string.Format(Inv, "mesh {0} {1}: render {2:0.000} collision {3:0.000} paint {4:0.00} {5:0.00} {6:0.00}", w[1], w[2], render, collision, shown.r, shown.g, shown.b));
+                break;
+            case "grass": System.Console.WriteLine($"grass {w[1]} {w[2]}: {ClutterSystem.instance.Grass.Contains((int.Parse(w[1]), int.Parse(w[2])))}"); break;
             default: throw new ArgumentException("unknown line");
         }
     }
 
-    // What the preview shows: its lines, its mesh and the forecast behind them.
+    // What the preview shows: its lines and meshes that are drawn, and the forecast behind them.
     static void Preview()
     {
         GameObject host = UnityEngine.Object.FindObjectOfType<SecondHoe.Preview>()?.gameObject;
         if (!host) { System.Console.WriteLine("preview: none"); return; }
-        LineRenderer outline = host.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault();
-        Mesh mesh = host.GetComponentsInChildren<MeshFilter>(true).Select(f => f.sharedMesh).FirstOrDefault(m => m);
+        var drawn = GameObject.All.Where(g => g.name.StartsWith("2ndHoe_")).SelectMany(g => g.GetComponents<Renderer>()).Where(r => r.enabled)
+            .Select(r => r is LineRenderer l ? $"{r.name} {l.positionCount} points" : $"{r.name} {r.GetComponent<MeshFilter>().sharedMesh.vertexCount} vertices");
         SecondHoe.Terrain.Forecast f = SecondHoe.Preview.Forecast;
-        System.Console.WriteLine(string.Format(Inv, "preview: shape {0}, outline {1} points, mesh {2} vertices, forecast {3} points, cut {4:0.00}, fill {5:0.00}, ghost {6}",
-            SecondHoe.Preview.Current != null, outline && outline.enabled ? outline.positionCount : 0, mesh ? mesh.vertexCount : 0,
-            f?.Points.Count ?? 0, f?.MaxCut ?? 0f, f?.MaxFill ?? 0f, SecondHoe.TerrainGhost.Active));
+        System.Console.WriteLine(string.Format(Inv, "preview: {0}; forecast {1} points, cut {2:0.00}, fill {3:0.00}, ghost {4}",
+            string.Join(", ", drawn), f?.Points.Count ?? 0, f?.MaxCut ?? 0f, f?.MaxFill ?? 0f, SecondHoe.TerrainGhost.Active));
     }
 
     static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+
+    // The heightmap and vertex at a whole-metre point.
+    static (Heightmap, int) Vertex(float x, float z)
+    {
+        Heightmap h = Heightmap.FindHeightmap(new Vector3(x, 0f, z));
+        Vector3 o = h.transform.position;
+        return (h, (Mathf.RoundToInt(z - o.z) + h.m_width / 2) * (h.m_width + 1) + Mathf.RoundToInt(x - o.x) + h.m_width / 2);
+    }
 
     // The ground height at a whole-metre point and its paint.
     static void Height(float x, float z)
     {
         var p = new Vector3(x, 0f, z);
-        Heightmap h = Heightmap.FindHeightmap(p);
-        Vector3 o = h.transform.position;
-        int i = (Mathf.RoundToInt(z - o.z) + h.m_width / 2) * (h.m_width + 1) + Mathf.RoundToInt(x - o.x) + h.m_width / 2;
+        (Heightmap h, int i) = Vertex(x, z);
         Color c = h.GetPaint(i);
         System.Console.WriteLine(string.Format(Inv, "height {0} {1}: {2:0.000} paint {3:0.00} {4:0.00} {5:0.00}", x, z, ZoneSystem.instance.GetGroundHeight(p), c.r, c.g, c.b));
     }

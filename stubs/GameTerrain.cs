@@ -90,6 +90,11 @@ public class Heightmap : MonoBehaviour
     // The paint shown at a vertex: the component's where it painted, else the base mask.
     public Color GetPaint(int i) => comp && comp.PaintAt(i) is { } c ? c : m_buildData.m_baseMask[i];
 
+    // What is drawn at a vertex (render mesh, paint texture) beside what is walked on (collision).
+    public (float render, float collision, Color paint) Shown(int i) =>
+        (m_renderMesh.vertices[i].y + transform.position.y, m_collisionMesh.vertices[i].y + transform.position.y,
+         m_paintMask.GetPixel(i % (m_width + 1), i / (m_width + 1)));
+
     public TerrainComp GetAndCreateTerrainCompiler()
     {
         if (comp) return comp;
@@ -206,12 +211,20 @@ public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance { get; private set; }
     public readonly HashSet<(int, int)> Grass = new();
+    readonly List<(Vector3, float)> reset = new();
     void Awake() => instance = this;
 
-    public void ResetGrass(Vector3 center, float radius)
+    // As in the game, the grass is regrown on a later frame.
+    public void ResetGrass(Vector3 center, float radius) => reset.Add((center, radius));
+
+    void Update()
     {
-        Grass.RemoveWhere(g => new Vector2(g.Item1 - center.x, g.Item2 - center.z).magnitude <= radius);
-        GenerateVegPatch(center, radius);
+        foreach ((Vector3 center, float radius) in reset)
+        {
+            Grass.RemoveWhere(g => new Vector2(g.Item1 - center.x, g.Item2 - center.z).magnitude <= radius);
+            GenerateVegPatch(center, radius);
+        }
+        reset.Clear();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -9,6 +9,7 @@ public static class World
     public const float Base = 30f;
     public static readonly Vector3 WardAt = new(-100f, 0f, -100f);
     public static readonly Vector3 WallAt = new(20f, 0f, -20f);
+    public static readonly Vector3 WoodAt = new(40f, 0f, -40f);
 
     // Flat around the start; a hill rising along +z from z 20 (past 20 degrees beyond z 56);
     // west of x -40 the ground falls away across.
@@ -99,6 +100,8 @@ public static class World
         wall.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 4f);
         wall.AddComponent<Piece>().SetCreator(1L, "");
 
+        Wood(stone.gameObject, wood.gameObject);
+
         var camera = Manager<GameCamera>("GameCamera");
         GameObject body = new("Player") { layer = LayerMask.NameToLayer("character") };
         body.transform.position = new Vector3(0f, Ground(0f, 0f), 0f);
@@ -114,6 +117,48 @@ public static class World
         player.EquipItem(player.GetInventory().m_inventory[0]);
         Look(player, camera, null);
         return player;
+    }
+
+    // A networked object with a box collider, standing on the ground (a prefab when at is null).
+    static GameObject Thing(string name, string layer, Vector3? at, Vector3 size)
+    {
+        GameObject go = at is { } p ? new GameObject(name) : Prefab(name);
+        go.layer = LayerMask.NameToLayer(layer);
+        if (at is { } q) go.transform.position = q + Vector3.up * Ground(q.x, q.z);
+        go.AddComponent<ZNetView>();
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.size = size;
+        box.center = new Vector3(0f, size.y * 0.5f, 0f);
+        return go;
+    }
+
+    static DropTable Drops(GameObject item, int stack) => new() { m_drops = { new DropTable.DropData { m_item = item, m_stack = stack } } };
+
+    // A patch of things to clear around WoodAt: a tree (whose log is a prefab), rocks, a bush,
+    // a creature spawner and a player-built floor; a second tree stands outside.
+    static void Wood(GameObject stone, GameObject wood)
+    {
+        GameObject log = Thing("beech_log", "Default", null, new Vector3(0.6f, 0.6f, 3f));
+        log.AddComponent<TreeLog>().m_dropWhenDestroyed = Drops(wood, 3);
+        ZNetScene.instance.m_prefabs.Add(log);
+        foreach (Vector3 at in new[] { WoodAt, WoodAt + new Vector3(0f, 0f, -15f) })
+        {
+            TreeBase tree = Thing("Beech1", "static_solid", at, new Vector3(1f, 8f, 1f)).AddComponent<TreeBase>();
+            tree.m_dropWhenDestroyed = Drops(wood, 2);
+            tree.m_logPrefab = log;
+        }
+        Thing("rock4_forest", "static_solid", WoodAt + new Vector3(1f, 0f, -1.5f), new Vector3(1f, 1f, 1f)).AddComponent<MineRock5>().m_dropItems = Drops(stone, 3);
+        Thing("Rock_3", "static_solid", WoodAt + new Vector3(-1f, 0f, 1.5f), new Vector3(1f, 1f, 1f)).AddComponent<MineRock>().m_dropItems = Drops(stone, 2);
+        GameObject bush = Thing("Bush01", "Default", WoodAt + new Vector3(0.5f, 0f, 2f), new Vector3(1f, 1f, 1f));
+        bush.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops(wood, 1);
+        bush.AddComponent<Destructible>();
+        GameObject spawner = Thing("Spawner_Greydwarf", "Default", WoodAt + new Vector3(-1f, 0f, -2f), new Vector3(1f, 1f, 1f));
+        spawner.AddComponent<SpawnArea>();
+        spawner.AddComponent<Destructible>();
+        Piece floor = Thing("wood_floor", "piece", WoodAt + new Vector3(1f, 0f, 1f), new Vector3(2f, 0.2f, 2f)).AddComponent<Piece>();
+        floor.gameObject.AddComponent<WearNTear>();
+        floor.m_resources = new[] { new Piece.Requirement { m_resItem = wood.GetComponent<ItemDrop>(), m_amount = 2 } };
+        floor.SetCreator(1L, "");
     }
 
     // The camera at the player's eye, turned toward the aimed point (or along a yaw).

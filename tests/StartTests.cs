@@ -15,7 +15,7 @@ public class StartTests
         Assert.Contains("Preview = Surface", output);
         // To Aim forces AltPlace through the ZInput.GetButton patch.
         Assert.Contains("button AltPlace: True", output);
-        Assert.Contains("preview: shape True", output);
+        Assert.Contains("preview: 2ndHoe_Outline 40 points", output);
     }
 
     [Fact]
