@@ -101,6 +101,19 @@ public static class World
         wall.AddComponent<Piece>().SetCreator(1L, "");
 
         Wood(stone.gameObject, wood.gameObject);
+        foreach ((string name, Vector3 size, ItemDrop cost) in new[]
+        {
+            ("wood_beam", new Vector3(2f, 0.25f, 0.25f), wood), ("wood_beam_1", new Vector3(1f, 0.25f, 0.25f), wood),
+            ("wood_wall_log_4x0.5", new Vector3(4f, 0.5f, 0.5f), wood), ("wood_wall_log", new Vector3(2f, 0.5f, 0.5f), wood),
+            ("ashwood_beam_2m", new Vector3(2f, 0.25f, 0.25f), wood), ("ashwood_beam_1m", new Vector3(1f, 0.25f, 0.25f), wood),
+            ("stave_beam_4m", new Vector3(4f, 0.3f, 0.3f), wood), ("stave_beam_2m", new Vector3(2f, 0.3f, 0.3f), wood),
+            ("stone_fence", new Vector3(2f, 1f, 0.5f), stone), ("stone_wall_1x1", new Vector3(1f, 1f, 1f), stone),
+            ("stone_floor_2x2", new Vector3(2f, 0.5f, 2f), stone), ("blackmarble_2x2x1", new Vector3(2f, 1f, 2f), stone),
+            ("blackmarble_floor", new Vector3(2f, 0.1f, 2f), stone), ("blackmarble_2x1x1", new Vector3(2f, 1f, 1f), stone),
+            ("blackmarble_1x1", new Vector3(1f, 1f, 1f), stone), ("Piece_grausten_floor_4x4", new Vector3(4f, 0.2f, 4f), stone),
+            ("Piece_grausten_floor_2x2", new Vector3(2f, 0.2f, 2f), stone), ("Piece_grausten_floor_1x1", new Vector3(1f, 0.2f, 1f), stone),
+        })
+            ZNetScene.instance.m_prefabs.Add(Building(name, size, cost));
 
         var camera = Manager<GameCamera>("GameCamera");
         GameObject body = new("Player") { layer = LayerMask.NameToLayer("character") };
@@ -129,6 +142,20 @@ public static class World
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
         box.center = new Vector3(0f, size.y * 0.5f, 0f);
+        return go;
+    }
+
+    // A building piece of the given size (blank mesh as its art), costing one of an item a
+    // square metre of footprint.
+    static GameObject Building(string name, Vector3 size, ItemDrop cost)
+    {
+        GameObject go = Thing(name, "piece", null, size);
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = "$piece_" + name;
+        piece.m_resources = new[] { new Piece.Requirement { m_resItem = cost, m_amount = Mathf.Max(1, Mathf.RoundToInt(size.x * size.z)) } };
+        go.AddComponent<WearNTear>();
+        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(new Vector3(0f, size.y * 0.5f, 0f), size) };
+        go.AddComponent<MeshRenderer>();
         return go;
     }
 
