@@ -1,7 +1,8 @@
 // The host: does the mod loader's and the game's part for the plugin. It builds the stand-in
 // world, loads the plugin as the loader does, then turns a script of player input (a file named
 // on the command line, or standard input) into frames, printing each message the plugin shows
-// and what the inspection lines ask for.
+// and what the inspection lines ask for. Arguments: script (or -), config folder, then the ids
+// of stand-in peer plugins to load beside it (or SecondBuild for its API alone).
 using System;
 using System.Globalization;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 
 static class Program
@@ -21,7 +23,13 @@ static class Program
     {
         string config = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "2ndhoe-" + Guid.NewGuid().ToString("N"));
         player = World.Build();
-        Load(config);
+        Paths.ConfigPath = config;
+        if (args.Length > 2)
+        {
+            Assembly peers = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Peers.dll"));
+            Load(peers, id => args.Skip(2).Contains(id));
+        }
+        Load(typeof(SecondHoe.Plugin).Assembly, id => true);
         Frame();
         TextReader script = args.Length > 0 && args[0] != "-" ? new StreamReader(args[0]) : System.Console.In;
         for (string line; (line = script.ReadLine()) != null;)
@@ -39,10 +47,9 @@ static class Program
 
     // As the loader: each plugin class of the assembly gets a GameObject of its own and joins the
     // loader's list; its config file goes in the config folder.
-    static void Load(string config)
+    static void Load(Assembly assembly, Func<string, bool> wanted)
     {
-        Paths.ConfigPath = config;
-        foreach (Type type in typeof(SecondHoe.Plugin).Assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
+        foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() is { } p && wanted(p.GUID)))
         {
             var plugin = (BaseUnityPlugin)new GameObject(type.Name).AddComponent(type);
             Chainloader.PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Instance = plugin };
@@ -108,8 +115,9 @@ static class Program
             case "window": System.Console.WriteLine("window: " + string.Join(" | ", GUILayout.Drawn).Replace(" | \n | ", " / ").Replace(" | \n", "")); break;
             case "button": System.Console.WriteLine($"button {w[1]}: {ZInput.GetButton(w[1])}"); break;
             case "ghost":
-                Vector3 g = SecondHoe.Shape.Ghost(player).transform.position;
-                System.Console.WriteLine(string.Format(Inv, "ghost at {0:0.00} {1:0.00} {2:0.00}", g.x, g.y, g.z));
+                GameObject ghost = SecondHoe.Shape.Ghost(player);
+                Vector3 g = ghost ? ghost.transform.position : Vector3.zero;
+                System.Console.WriteLine(ghost ? string.Format(Inv, "ghost at {0:0.00} {1:0.00} {2:0.00}", g.x, g.y, g.z) : "ghost: none");
                 break;
             case "player":
                 System.Console.WriteLine(string.Format(Inv, "player stamina {0:0} crouching {1} rotation {2} stone {3}", player.m_stamina, player.Crouching,
@@ -119,8 +127,22 @@ static class Program
             case "give":
                 string token = "$item_" + w[1].ToLowerInvariant();
                 player.GetInventory().RemoveItem(token, int.MaxValue);
+                if (player.GetRightItem() is { } held && !player.GetInventory().ContainsItem(held)) player.UnequipItem(held);
+                // Picked up, an item becomes known.
+                player.m_knownMaterials.Add(token);
                 if (int.Parse(w[2]) > 0)
                     player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = ObjectDB.instance.GetItemPrefab(w[1]).GetComponent<ItemDrop>().m_itemData.m_shared, m_stack = int.Parse(w[2]) });
+                break;
+            case "get": System.Console.WriteLine($"{w[1]}: {Member(w[1]).get()}"); break;
+            case "set": Member(w[1]).set(w[2]); break;
+            case "forget":
+                player.m_knownMaterials.Remove("$item_" + w[1].ToLowerInvariant());
+                break;
+            case "replant":
+                MethodInfo replant = AccessTools.Method(AccessTools.TypeByName("NorseSense.MassFarming"), "Cultivator");
+                Piece seed = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces[0].GetComponent<Piece>();
+                var tool = (ItemDrop.ItemData)replant.Invoke(null, new object[] { player, seed });
+                System.Console.WriteLine($"replant: {tool?.m_shared.m_name ?? "none"}");
                 break;
             case "newworld":
                 UnityEngine.Object.Destroy(ZNet.instance.gameObject);
@@ -153,6 +175,18 @@ static class Program
         SecondHoe.Terrain.Forecast f = SecondHoe.Preview.Forecast;
         System.Console.WriteLine(string.Format(Inv, "preview: {0}; forecast {1} points, cut {2:0.00}, fill {3:0.00}, ghost {4}",
             string.Join(", ", drawn), f?.Points.Count ?? 0, f?.MaxCut ?? 0f, f?.MaxFill ?? 0f, SecondHoe.TerrainGhost.Active));
+    }
+
+    // A peer's member by its full name: a static field or property, or an instance property of
+    // the loaded plugin of that type.
+    static (Func<object> get, Action<string> set) Member(string path)
+    {
+        Type type = AccessTools.TypeByName(path.Substring(0, path.LastIndexOf('.')));
+        string name = path.Substring(path.LastIndexOf('.') + 1);
+        object target = typeof(BaseUnityPlugin).IsAssignableFrom(type) ? Chainloader.PluginInfos.Values.First(p => p.Instance.GetType() == type).Instance : null;
+        if (AccessTools.Field(type, name) is { } f) return (() => f.GetValue(target), v => f.SetValue(target, Convert.ChangeType(v, f.FieldType, Inv)));
+        PropertyInfo p = AccessTools.Property(type, name);
+        return (() => p.GetValue(target), v => p.SetValue(target, Convert.ChangeType(v, p.PropertyType, Inv)));
     }
 
     static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);

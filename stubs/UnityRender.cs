@@ -218,7 +218,12 @@ namespace UnityEngine
             func(id);
             return rect;
         }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Drawn.Add(text);
+        // A label drawn dimmed (no channel brighter than 0.7) is marked so.
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            Color c = style.normal.textColor;
+            Drawn.Add(Math.Max(c.r, Math.Max(c.g, c.b)) < 0.7f ? text + " (dim)" : text);
+        }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() => Drawn.Add("\n");
         public static void BeginVertical(params GUILayoutOption[] options) { }

@@ -87,6 +87,9 @@ public static class World
         hoe.m_itemData.m_shared.m_buildPieces = table;
         ItemDrop cultivator = Item("Cultivator", "$item_cultivator", "Cultivator");
         cultivator.m_itemData.m_shared.m_buildPieces = Prefab("_CultivatorPieceTable").AddComponent<PieceTable>();
+        Piece seed = Prefab("sapling_carrot").AddComponent<Piece>();
+        seed.m_name = "$piece_sapling_carrot";
+        cultivator.m_itemData.m_shared.m_buildPieces.m_pieces.Add(seed.gameObject);
 
         // A ward the player has no access to, and a wall piece standing on the flat.
         GameObject ward = new("guard_stone") { layer = LayerMask.NameToLayer("piece") };

@@ -12,12 +12,12 @@ using Xunit;
 
 static class Host
 {
-    public static string Run(string script, string config = null)
+    public static string Run(string script, string config = null, params string[] peers)
     {
         string dir = Path.Combine(Path.GetTempPath(), "2ndhoe-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         if (config != null) File.WriteAllText(Path.Combine(dir, "prilelin.2ndHoe.cfg"), config);
-        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" - \"{dir}\"")
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" - \"{dir}\" {string.Join(" ", peers)}")
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
