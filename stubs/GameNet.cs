@@ -54,7 +54,7 @@ public class ZDO
     public void Set(int hash, float value) => values[hash] = value;
     public void Set(int hash, long value) => values[hash] = value;
     // Every value, for the host's inspection lines.
-    public string Dump() => string.Join(", ", values.Select(kv => $"{(names.TryGetValue(kv.Key, out string n) ? n : kv.Key.ToString())}={kv.Value}"));
+    public string Dump() => string.Join(", ", values.Select(kv => $"{(names.TryGetValue(kv.Key, out string n) ? n : kv.Key.ToString())}={(kv.Value is float f ? f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : kv.Value)}"));
 }
 
 public static class ZDOVars

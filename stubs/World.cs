@@ -117,6 +117,12 @@ public static class World
             ("Piece_grausten_floor_2x2", new Vector3(2f, 0.2f, 2f), stone), ("Piece_grausten_floor_1x1", new Vector3(1f, 0.2f, 1f), stone),
         })
             ZNetScene.instance.m_prefabs.Add(Building(name, size, cost));
+        GameObject torch = Building("piece_groundtorch_wood", new Vector3(0.2f, 1.5f, 0.2f), wood);
+        torch.AddComponent<Fireplace>().m_maxFuel = 4f;
+        GameObject area = Prefab("FireWarmth");
+        area.AddComponent<EffectArea>();
+        area.transform.SetParent(torch.transform, false);
+        ZNetScene.instance.m_prefabs.Add(torch);
 
         var camera = Manager<GameCamera>("GameCamera");
         GameObject body = new("Player") { layer = LayerMask.NameToLayer("character") };
