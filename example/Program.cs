@@ -32,6 +32,13 @@ static class Program
         Load(typeof(SecondHoe.Plugin).Assembly, id => true);
         Frame();
         TextReader script = args.Length > 0 && args[0] != "-" ? new StreamReader(args[0]) : System.Console.In;
+        try { Play(script); }
+        finally { if (args.Length < 2) Directory.Delete(config, true); }
+        return 0;
+    }
+
+    static void Play(TextReader script)
+    {
         for (string line; (line = script.ReadLine()) != null;)
         {
             string[] w = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -42,7 +49,6 @@ static class Program
                 System.Console.WriteLine($"? {line}: {e.Message}");
             }
         }
-        return 0;
     }
 
     // As the loader: each plugin class of the assembly gets a GameObject of its own and joins the

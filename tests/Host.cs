@@ -29,6 +29,7 @@ static class Host
         string output = p.StandardOutput.ReadToEnd();
         string errors = p.StandardError.ReadToEnd();
         p.WaitForExit();
+        Directory.Delete(dir, true);
         Assert.True(p.ExitCode == 0 && !output.Contains("? "), output + errors);
         return output;
     }
