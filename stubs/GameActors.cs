@@ -335,7 +335,6 @@ public class Piece : MonoBehaviour
         pieces.AddRange(all.Where(x => x && Vector3.Distance(x.transform.position, p) < radius));
 
     public bool IsPlacedByPlayer() => m_creator != 0L;
-    public long GetCreator() => m_creator;
 
     public void SetCreator(long uid, string platformUserID)
     {

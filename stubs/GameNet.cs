@@ -38,7 +38,6 @@ public class ZDO
     }
 
     T Get<T>(int hash, T defaultValue) => values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
-    public IEnumerable<int> Keys => values.Keys;
     public int GetInt(string name, int defaultValue = 0) => Get(Hash(name), defaultValue);
     public long GetLong(string name, long defaultValue) => Get(Hash(name), defaultValue);
     public long GetLong(int hash, long defaultValue) => Get(hash, defaultValue);

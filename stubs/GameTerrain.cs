@@ -65,8 +65,6 @@ public class Heightmap : MonoBehaviour
 
     public static Heightmap FindHeightmap(Vector3 point) => Instances.FirstOrDefault(h => h && !h.IsDistantLod && h.Covers(point));
 
-    internal TerrainComp Comp => comp;
-
     public float GetHeight(int x, int y)
     {
         int i = y * (m_width + 1) + x;

@@ -170,7 +170,6 @@ namespace UnityEngine
             size = hi - lo;
         }
         public Vector3 ClosestPoint(Vector3 p) => new(Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
-        public bool Contains(Vector3 p) => ClosestPoint(p) == p;
     }
 
     public struct Color
@@ -178,7 +177,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new(1, 1, 1, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color a, Color b, float t)
         {
             t = Mathf.Clamp01(t);
