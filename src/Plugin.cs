@@ -486,8 +486,8 @@ public sealed class Plugin : BaseUnityPlugin
 			}
 			else
 			{
-				// NextTool returns None after the last mode. That path turns
-				// 2ndHoe off and sets cycledOff, so the next press on re-selects a mode.
+				// NextTool returns None after the last mode. That path turns 2ndHoe off and sets
+				// cycledOff, so the next press on re-selects a mode.
 				var now = Shape.NextTool(player, select: true);
 				if (now == Tool.None)
 				{
