@@ -459,7 +459,7 @@ internal static class Survey
         Save(pin);
         head = pin.Id;
         Selected.Clear();
-        int count = CountRoot(root);
+        int count = CountRoot(pin.Root);
         player.Message(MessageHud.MessageType.TopLeft, mid
             ? string.Format("2ndHoe survey: mid-field pin placed ({0} pins); click for another, E on a pin to link to it", count)
             : string.Format("2ndHoe survey: pin {0} placed", count));

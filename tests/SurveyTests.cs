@@ -47,6 +47,7 @@ public class SurveyTests
         string[] pins = Pins(output);
         // Height 0.1 m a notch, slope 2.5°, radius 0.25 m, rotation 15°; a third notch after a rescan.
         Assert.Contains("2ndHoe_pinh=30.8, 2ndHoe_pinslope=2.5, 2ndHoe_pinrot=15, 2ndHoe_pinr=0.25", pins[0]);
+        Assert.Contains("[TopLeft] 2ndHoe survey: pin 1 placed", output);
         Assert.Contains("[TopLeft] 2ndHoe survey: pin selected, click to place a pin linked to it", output);
         Assert.Contains("[TopLeft] 2ndHoe survey: pin removed", output);
         Assert.Single(Pins(output.Split("pin removed")[1]));
