@@ -11,8 +11,7 @@ public class Sprite : UnityEngine.Object { }
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    public string LastTrigger;
-    public void SetTrigger(string name) => LastTrigger = name;
+    public void SetTrigger(string name) { }
 }
 
 public class Character : MonoBehaviour
@@ -64,7 +63,6 @@ public class Player : Humanoid
     public float LookYaw;
     public int PlaceRotation;
     public bool Crouching;
-    public GameObject LastInteract;
 
     void Awake() => m_localPlayer = this;
 
@@ -98,7 +96,9 @@ public class Player : Humanoid
     public bool IsDead() => false;
     public bool InAttack() => false;
     public long GetPlayerID() => 1L;
-    public bool IsRecipeKnown(string name) => true;
+    // A piece's recipe is known once each of its materials is.
+    public bool IsRecipeKnown(string name) => ZNetScene.instance.m_prefabs.Select(p => p.GetComponent<Piece>())
+        .Any(p => p && p.m_name == name && p.m_resources.All(r => IsMaterialKnown(r.m_resItem.m_itemData.m_shared.m_name)));
     public bool IsMaterialKnown(string name) => m_knownMaterials.Contains(name);
     public Vector3 GetLookDir() => Quaternion.Euler(0f, LookYaw, 0f) * Vector3.forward;
     public void FaceLookDirection() => transform.rotation = Quaternion.Euler(0f, LookYaw, 0f);
@@ -129,7 +129,7 @@ public class Player : Humanoid
         if (m_placementGhost)
         {
             m_placementGhost.SetActive(hit);
-            m_placementGhost.transform.SetPositionAndRotation(point, rot);
+            if (hit) m_placementGhost.transform.SetPositionAndRotation(point, rot);
         }
         if (!takeInput || !hit || !ZInput.GetButtonDown("Attack") || Hud.IsPieceSelectionVisible()) return;
         if (!HaveRequirements(selected, RequirementMode.CanBuild))
@@ -205,11 +205,7 @@ public class Player : Humanoid
     public bool HaveStamina(float amount = 0f) => m_stamina >= amount;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(GameObject go, bool hold, bool alt)
-    {
-        LastInteract = go;
-        return true;
-    }
+    public bool Interact(GameObject go, bool hold, bool alt) => true;
 }
 
 public class Inventory
@@ -284,12 +280,7 @@ public class ItemDrop : MonoBehaviour
 
 public class EffectList
 {
-    public int Played;
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
-    {
-        Played++;
-        return new GameObject[0];
-    }
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f) => new GameObject[0];
 }
 
 // A terrain-changing piece: placing it levels or raises the ground under it, or resets it.

@@ -71,9 +71,8 @@ public class Game : MonoBehaviour
 {
     public static Game instance { get; private set; }
     public static int m_worldLevel;
-    public readonly Dictionary<PlayerStatType, float> Stats = new();
     void Awake() => instance = this;
-    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) => Stats[stat] = (Stats.TryGetValue(stat, out float v) ? v : 0f) + amount;
+    public void IncrementPlayerStat(PlayerStatType stat, float amount = 1f) { }
 }
 
 public class GameCamera : MonoBehaviour
@@ -127,8 +126,7 @@ public class CraftingStation : MonoBehaviour
 
 public class WearNTear : MonoBehaviour
 {
-    public int Placed;
-    public void OnPlaced() => Placed++;
+    public void OnPlaced() { }
 
     // Drops the piece's materials (unless blocked) and removes it.
     public void Remove(bool blockDrop = false)
@@ -163,8 +161,7 @@ public class HitData
     public Vector3 m_point, m_dir;
     public Collider m_hitCollider;
     public Skills.SkillType m_skill;
-    public Character Attacker;
-    public void SetAttacker(Character attacker) => Attacker = attacker;
+    public void SetAttacker(Character attacker) { }
     public float GetTotalDamage() => m_damage.m_damage + m_damage.m_chop + m_damage.m_pickaxe;
 }
 

@@ -140,7 +140,6 @@ public class TerrainComp : MonoBehaviour
     float m_lastOpRadius;
     ZNetView m_nview;
     Heightmap m_hmap;
-    public int Saves;
 
     void Awake() { instances.Add(this); m_nview = GetComponent<ZNetView>(); }
     void OnDestroy() => instances.Remove(this);
@@ -183,7 +182,7 @@ public class TerrainComp : MonoBehaviour
     public static TerrainComp FindTerrainCompiler(Vector3 pos) => instances.FirstOrDefault(c => c && c.m_hmap && c.m_hmap.Covers(pos));
 
     // The game writes the arrays into the component's ZDO here; they are kept in memory instead.
-    void Save(bool force) => Saves++;
+    void Save(bool force) { }
 }
 
 public class TerrainModifier : MonoBehaviour

@@ -145,7 +145,6 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public new string name { get => go.name; set => go.name = value; }
 
         internal virtual Component CloneFor(GameObject owner)
@@ -296,9 +295,11 @@ namespace UnityEngine
                 {
                     if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore) || n >= results.Length) continue;
                     Bounds b = c.bounds;
-                    Vector3 local = inv * (b.center - center), e = b.extents;
-                    if (Math.Abs(local.x) <= halfExtents.x + Math.Max(e.x, e.z) && Math.Abs(local.y) <= halfExtents.y + e.y
-                        && Math.Abs(local.z) <= halfExtents.z + Math.Max(e.x, e.z))
+                    Vector3 local = inv * (b.center - center);
+                    // On each of the box's axes, the bounds reach as far as their extents projected on it.
+                    float Reach(Vector3 axis) { axis = orientation * axis; return b.extents.x * Math.Abs(axis.x) + b.extents.y * Math.Abs(axis.y) + b.extents.z * Math.Abs(axis.z); }
+                    if (Math.Abs(local.x) <= halfExtents.x + Reach(Vector3.right) && Math.Abs(local.y) <= halfExtents.y + Reach(Vector3.up)
+                        && Math.Abs(local.z) <= halfExtents.z + Reach(Vector3.forward))
                         results[n++] = c;
                 }
             }

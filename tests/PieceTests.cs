@@ -6,6 +6,7 @@ public class PieceTests
 {
     const string Pathen = "press Keypad0\npress Keypad0\npress Keypad0\nstand 0 -60\naim 0 -50\nwait 5\n";
     const string Config = "[General]\nClear area = Off\n[Keys]\nCycle trim = Keypad3\n";
+    const string Paving = "[General]\nClear area = Off\n[Paving]\nPaving material = Stone\n[Trim]\nTrim material = WoodBeam\n";
     const string Undo = "hold LeftShift\nclick\nrelease LeftShift\n";
 
     static string[] Objects(string output, string name) =>
@@ -34,8 +35,8 @@ public class PieceTests
     [Fact]
     public void PavedRoadCoversTheAreaKeepingPiecesThere()
     {
-        string output = Host.Run("press Keypad0\npress Keypad0\npress Keypad0\npress Keypad0\nstand 0 -60\naim 0 -45\nwait 5\nclick\naim 0 -46\nwait 5\nclick\nobjects 0 -45 3.2\n",
-            "[General]\nClear area = Off\n[Paving]\nPaving material = Stone\n");
+        // Paved Road where Pathen laid beams just outside the area's sides, then a metre back.
+        string output = Host.Run(Pathen.Replace("-50", "-45") + "click\npress Keypad0\nwait 5\nclick\naim 0 -46\nwait 5\nclick\nobjects 0 -45 3.2\n", Paving);
         Assert.Contains("2ndHoe Pave: level with your feet, 6 Stone Floor paving", output);
         Assert.Contains("2ndHoe Pave: level with your feet, 2 Stone Floor paving", output);
         string[] floors = Objects(output, "stone_floor_2x2");
@@ -43,6 +44,15 @@ public class PieceTests
         Assert.Equal(8, floors.Length);
         Assert.Contains(floors, l => l.Contains("at -1.00 29.65 -47.00") && l.EndsWith("2ndHoe_pave=1"));
         Assert.Contains(floors, l => l.Contains("at -1.00 29.66 -48.00") && l.EndsWith("2ndHoe_pave=2"));
+    }
+
+    [Fact]
+    public void APieceNotLearnedIsRefusedEvenFree()
+    {
+        string output = Host.Run(Pathen + "press Keypad0\nforget Stone\nwait 5\nclick\nobjects 0 -50 3.2\n", Paving);
+        Assert.Contains("2ndHoe Pave: level with your feet, 0 Stone Floor paving, stopped: you haven't learned $piece_stone_floor_2x2, 6 Wood Beam trim", output);
+        Assert.Empty(Objects(output, "stone_floor_2x2"));
+        Assert.Equal(6, Objects(output, "wood_beam").Length);
     }
 
     [Fact]
