@@ -24,6 +24,8 @@ static class Program
         string config = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "2ndhoe-" + Guid.NewGuid().ToString("N"));
         player = World.Build();
         Paths.ConfigPath = config;
+        // As the loader, each plugin's log is shown (here on standard error).
+        BepInEx.Logging.ManualLogSource.Out = System.Console.Error;
         if (args.Length > 2)
         {
             Assembly peers = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Peers.dll"));
@@ -121,9 +123,9 @@ static class Program
             case "window": System.Console.WriteLine("window: " + string.Join(" | ", GUILayout.Drawn).Replace(" | \n | ", " / ").Replace(" | \n", "")); break;
             case "button": System.Console.WriteLine($"button {w[1]}: {ZInput.GetButton(w[1])}"); break;
             case "ghost":
-                GameObject ghost = SecondHoe.Shape.Ghost(player);
+                GameObject ghost = AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost")(player);
                 Vector3 g = ghost ? ghost.transform.position : Vector3.zero;
-                System.Console.WriteLine(ghost ? string.Format(Inv, "ghost at {0:0.00} {1:0.00} {2:0.00}", g.x, g.y, g.z) : "ghost: none");
+                System.Console.WriteLine(ghost ? string.Format(Inv, "ghost {0} at {1:0.00} {2:0.00} {3:0.00}", ghost.activeSelf ? "shown" : "hidden", g.x, g.y, g.z) : "ghost: none");
                 break;
             case "player":
                 System.Console.WriteLine(string.Format(Inv, "player stamina {0:0} crouching {1} rotation {2} stone {3}", player.m_stamina, player.Crouching,
@@ -156,11 +158,7 @@ static class Program
                 Frame();
                 break;
             case "preview": Preview(); break;
-            case "forecast":
-                var at = new Vector3(F(w[1]), 0f, F(w[2]));
-                var near = SecondHoe.Preview.Forecast.Points.OrderBy(q => Mathf.Abs(q.point.x - at.x) + Mathf.Abs(q.point.z - at.z)).First();
-                System.Console.WriteLine(string.Format(Inv, "forecast {0} {1}: {2:0.000}", w[1], w[2], near.point.y));
-                break;
+            case "forecast": Forecast(w[1], w[2]); break;
             case "mesh":
                 (Heightmap mh, int mi) = Vertex(F(w[1]), F(w[2]));
                 (float render, float collision, Color shown) = mh.Shown(mi);
@@ -171,27 +169,36 @@ static class Program
         }
     }
 
-    // What the preview shows: its lines and meshes that are drawn, and the forecast behind them.
+    // What the preview shows: its lines and meshes that are drawn.
     static void Preview()
     {
-        GameObject host = UnityEngine.Object.FindObjectOfType<SecondHoe.Preview>()?.gameObject;
-        if (!host) { System.Console.WriteLine("preview: none"); return; }
         var drawn = GameObject.All.Where(g => g.name.StartsWith("2ndHoe_")).SelectMany(g => g.GetComponents<Renderer>()).Where(r => r.enabled)
-            .Select(r => r is LineRenderer l ? $"{r.name} {l.positionCount} points" : $"{r.name} {r.GetComponent<MeshFilter>().sharedMesh.vertexCount} vertices");
-        SecondHoe.Terrain.Forecast f = SecondHoe.Preview.Forecast;
-        System.Console.WriteLine(string.Format(Inv, "preview: {0}; forecast {1} points, cut {2:0.00}, fill {3:0.00}, ghost {4}",
-            string.Join(", ", drawn), f?.Points.Count ?? 0, f?.MaxCut ?? 0f, f?.MaxFill ?? 0f, SecondHoe.TerrainGhost.Active));
+            .Select(r => r is LineRenderer l ? $"{r.name} {l.positionCount} points" : $"{r.name} {r.GetComponent<MeshFilter>().sharedMesh.vertexCount} vertices ({r.GetComponent<MeshFilter>().sharedMesh.topology})");
+        System.Console.WriteLine("preview: " + string.Join(", ", drawn));
+    }
+
+    // The drawn preview mesh's vertex nearest a point: its height and colour.
+    static void Forecast(string x, string z)
+    {
+        string line = $"forecast {x} {z}: ";
+        Renderer grid = GameObject.All.Where(g => g.name == "2ndHoe_PreviewGrid").Select(g => g.GetComponent<Renderer>()).FirstOrDefault(r => r.enabled);
+        if (!grid) { System.Console.WriteLine(line + "no preview mesh drawn"); return; }
+        Mesh mesh = grid.GetComponent<MeshFilter>().sharedMesh;
+        int near = Enumerable.Range(0, mesh.vertexCount).OrderBy(i => Mathf.Abs(mesh.vertices[i].x - F(x)) + Mathf.Abs(mesh.vertices[i].z - F(z))).First();
+        Color c = mesh.colorList[near];
+        System.Console.WriteLine(line + string.Format(Inv, "{0:0.000} colour {1:0.00} {2:0.00} {3:0.00}", grid.transform.TransformPoint(mesh.vertices[near]).y, c.r, c.g, c.b));
     }
 
     // A peer's member by its full name: a static field or property, or an instance property of
     // the loaded plugin of that type.
     static (Func<object> get, Action<string> set) Member(string path)
     {
-        Type type = AccessTools.TypeByName(path.Substring(0, path.LastIndexOf('.')));
+        Type type = AccessTools.TypeByName(path.Substring(0, path.LastIndexOf('.'))) ?? throw new ArgumentException("no such type loaded");
         string name = path.Substring(path.LastIndexOf('.') + 1);
-        object target = typeof(BaseUnityPlugin).IsAssignableFrom(type) ? Chainloader.PluginInfos.Values.First(p => p.Instance.GetType() == type).Instance : null;
+        object target = typeof(BaseUnityPlugin).IsAssignableFrom(type)
+            ? Chainloader.PluginInfos.Values.FirstOrDefault(p => p.Instance.GetType() == type)?.Instance ?? throw new ArgumentException("plugin not loaded") : null;
         if (AccessTools.Field(type, name) is { } f) return (() => f.GetValue(target), v => f.SetValue(target, Convert.ChangeType(v, f.FieldType, Inv)));
-        PropertyInfo p = AccessTools.Property(type, name);
+        PropertyInfo p = AccessTools.Property(type, name) ?? throw new ArgumentException("no such member");
         return (() => p.GetValue(target), v => p.SetValue(target, Convert.ChangeType(v, p.PropertyType, Inv)));
     }
 

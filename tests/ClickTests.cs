@@ -175,7 +175,7 @@ public class ClickTests
     public void PlacementRayPassesThroughPiecesWhileEngaged()
     {
         string output = Host.Run(On + "press Keypad9\nstand 20 -10\naim 20 -20\nwait 2\nghost\nbutton AltPlace\n" + On + On + On + On + On + "wait 2\nghost\nbutton AltPlace\n");
-        Assert.Contains("ghost at 20.00 30.00 -20.00\nbutton AltPlace: True", output);
-        Assert.Contains("ghost at 20.00 32.00 -20.00\nbutton AltPlace: False", output);
+        Assert.Contains("ghost shown at 20.00 30.00 -20.00\nbutton AltPlace: True", output);
+        Assert.Contains("ghost shown at 20.00 32.00 -20.00\nbutton AltPlace: False", output);
     }
 }

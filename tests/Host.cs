@@ -26,11 +26,12 @@ static class Host
         using Process p = Process.Start(start);
         p.StandardInput.Write(script);
         p.StandardInput.Close();
+        // The plugin's log comes on standard error, read alongside so that neither pipe fills.
+        var errors = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
-        string errors = p.StandardError.ReadToEnd();
         p.WaitForExit();
         Directory.Delete(dir, true);
-        Assert.True(p.ExitCode == 0 && !output.Contains("? "), output + errors);
+        Assert.True(p.ExitCode == 0 && !output.Contains("? "), output + errors.Result);
         return output;
     }
 

@@ -7,15 +7,25 @@ public class PreviewTests
     const string Hill = "press Keypad0\npress Keypad9\nstand 0 30\naim 0 40\nwait 15\n";
 
     [Fact]
-    public void SurfaceAndGridForecastTheHeightsAClickMakes()
+    public void SurfaceAndGridDrawTheHeightsAClickMakes()
     {
-        string output = Host.Run(Hill + "preview\nforecast 0 38\nforecast 0 42\npress KeypadDivide\nwait 15\npreview\nforecast 0 38\nforecast 0 42\n" +
-            "press KeypadDivide\npress KeypadDivide\npress KeypadDivide\nwait 15\nclick\nheight 0 38\nheight 0 42\n");
-        string[] forecasts = output.Split('\n').Where(l => l.StartsWith("forecast")).Select(l => l.Split(": ")[1]).ToArray();
-        string[] heights = Host.Ground(output).Select(l => l.Split(": ")[1].Split(' ')[0]).ToArray();
-        Assert.Equal(heights, forecasts.Take(2));
-        Assert.Equal(heights, forecasts.Skip(2));
-        Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices; forecast 63 points, cut 0.14, fill 0.06", output);
+        const string Forecasts = "forecast 0 36\nforecast 0 44\n";
+        string output = Host.Run(Hill + "window\npreview\n" + Forecasts + "press KeypadDivide\nwait 15\npreview\n" + Forecasts + "press KeypadDivide\nwait 15\n" + Forecasts +
+            "press KeypadDivide\npress KeypadDivide\nwait 15\nclick\nheight 0 36\nheight 0 44\n");
+        Assert.Contains("digs 0.14 m · fills 0.06 m", output);
+        Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Triangles)\n", output);
+        Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Lines)\n", output);
+        // Each drawn vertex: its height (drawn 0.05 m above the ground) and colour, fill at 36 and cut at 44.
+        float[][] drawn = output.Split('\n').Where(l => l.StartsWith("forecast") && l.Contains("colour")).Select(l => l.Split(": ")[1].Replace("colour ", "").Split(' ')
+            .Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
+        float[] heights = Host.Heights(output);
+        Assert.Equal(4, drawn.Length);
+        for (int i = 0; i < 4; i++)
+        {
+            Assert.Equal(heights[i % 2], drawn[i][0] - 0.05f, 3);
+            Assert.True(i % 2 == 0 ? drawn[i][3] > drawn[i][1] : drawn[i][1] > drawn[i][3], string.Join(" ", drawn[i]));
+        }
+        Assert.Contains("forecast 0 36: no preview mesh drawn\nforecast 0 44: no preview mesh drawn", output);
     }
 
     [Fact]
