@@ -74,9 +74,14 @@ public class ClickTests
     [Fact]
     public void LookAheadAndLumpyOnPathen()
     {
-        string output = Host.Run(On + AimMode + "press Keypad0\npress Keypad0\npress Keypad5\npress Keypad6\nstand 0 30\naim 0 40\nwait 15\nclick\ngrid 0 40 1\n");
+        string output = Host.Run(On + AimMode + "press Keypad0\npress Keypad0\npress Keypad5\nstand -34 0\nface 270\naim -42 0\nwait 15\nclick\nheight -39 0\n" +
+            "press Keypad6\nface 0\nstand 0 30\naim 0 40\nwait 15\nclick\ngrid 0 40 1\n");
+        // Where the cross slope starts, the line fitted over the look-ahead range is gentler than
+        // the area's own ends (11.8°, 30.125 m at -39).
+        Assert.Contains("2ndHoe Path: downhill 9.3°, drops 1.0 m over 6 m, looking ahead", output);
+        Assert.Equal(29.992f, Host.Heights(output)[0], 3);
         Assert.EndsWith("looking ahead, lumpiness 0.50 m", Host.Messages(output).Last());
-        Assert.True(Host.Heights(output).Distinct().Count() > 3);
+        Assert.True(Host.Heights(output).Skip(1).Distinct().Count() > 3);
     }
 
     [Fact]
@@ -141,8 +146,10 @@ public class ClickTests
     public void AreaLockAppliesWhereLockedUntilReleased()
     {
         string output = Host.Run(On + "stand 0 30\naim 0 36\nwait 5\npress KeypadMultiply\nstand 0 -10\naim 0 -20\nwait 5\nclick\nheight 0 36\nheight 0 -20\n" +
-            "press KeypadMultiply\nstand 0 30\naim 0 36\npress KeypadMultiply\nstand 0 100\nwait 5\n" + "stand 0 30\naim 0 36\npress KeypadMultiply\npress Keypad0\n");
-        Assert.Equal(30.78f, Host.Heights(output)[0], 3);
+            "press KeypadMultiply\nstand 0 30\naim 0 36\npress KeypadMultiply\nstand 0 100\nwait 5\n" + "stand 0 30\naim 0 36\npress KeypadMultiply\npress Keypad0\n",
+            "[General]\nStep = 0\n");
+        // Levelled to the feet kept with the lock (30.5 m), not to where the player stands (30 m).
+        Assert.Equal(30.5f, Host.Heights(output)[0], 3);
         Assert.EndsWith("paint 0.00 0.00 0.00", Host.Ground(output)[1]);
         string[] messages = Host.Messages(output);
         Assert.Equal(3, messages.Count(m => m.StartsWith("[Center] 2ndHoe: area locked")));

@@ -58,10 +58,10 @@ public class PieceTests
     [Fact]
     public void PiecesAreChargedAndRefundedUnlessFree()
     {
-        string free = Host.Run(Pathen + "press Keypad3\nclick\n" + Undo + "objects 0 -50 8\n", Config);
-        Assert.Contains("[TopLeft] 2ndHoe undo: Path", free);
-        // Undone, the free beams are gone and refund nothing.
-        Assert.DoesNotContain("object", free);
+        string[] free = Host.Run(Pathen + "press Keypad3\nclick\nobjects 0 -50 8\n" + Undo + "objects 0 -50 8\n", Config).Split("[TopLeft] 2ndHoe undo: Path");
+        // Six free beams laid; undone, they are gone and refund nothing.
+        Assert.Equal(6, Objects(free[0], "wood_beam").Length);
+        Assert.DoesNotContain("object", free[1]);
         string paid = Host.Run(Pathen + "press Keypad3\ngive Wood 4\nclick\nobjects 0 -50 8\n" + Undo + "objects 0 -50 8\n", Config + "[General]\nNo stone cost = false\n");
         Assert.Contains("2ndHoe Path: level with your feet, 4 Wood Beam trim, stopped: not enough materials for $piece_wood_beam", paid);
         // Four beams for the four wood; undone, each gives its wood back.
