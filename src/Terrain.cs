@@ -357,7 +357,7 @@ namespace SecondHoe
                         // painted patches, so a patch bordering the strip keeps its colour.
                         bool dressHere = !dry && dressed &&
                             shape.InDressStrip(cell) && !InPatch(shape, cell);
-                        // Example: with blend 1, a cell 0.5 m outside gets weight 1 - 0.5 / 2 =
+                        // Example: with blend 2, a cell 0.5 m outside gets weight 1 - 0.5 / 2 =
                         // 0.75 and one 1.5 m outside gets 0.25. With no blend, any cell past the 1
                         // mm tolerance gets weight 0.
                         float off = shape.Outside(cell);
@@ -365,7 +365,7 @@ namespace SecondHoe
                         // arithmetic, so a cell sitting on it measured 0.0000x and missed
                         // both the flat outline and the ring ceiling.
                         float weight = off <= 0.001f ? 1f
-                            : blend > 0f ? Mathf.Clamp01(1f - off / (blend + 1f)) : 0f;
+                            : blend > 0f ? Mathf.Clamp01(1f - off / blend) : 0f;
                         // A paint-only stroke of any tool except Raise also reaches cells up to
                         // PaintReach outside the disc at zero weight, so those cells are
                         // snapshotted and collected for painting.

@@ -12,13 +12,13 @@ public class ClickTests
     [Fact]
     public void LevelToFeetMovesByStepAndBlendsTheEdge()
     {
-        string output = Host.Run(On + "stand 0 30\naim 0 36\nwait 5\nclick\nheight 0 36\nclick\nheight 0 36\nclick\nheight 0 36\nheight 0 40\nheight 0 43\n");
+        string output = Host.Run(On + "stand 0 30\naim 0 36\nwait 5\nclick\nheight 0 36\nclick\nheight 0 36\nclick\nheight 0 36\nheight 0 40\nheight 0 41\n", "[Size]\nEdge blend = 2\n");
         float[] h = Host.Heights(output);
         // 31.28 down by 0.5 a click to the feet at 30.5, and never past them.
         Assert.Equal(new[] { 30.78f, 30.5f, 30.5f }, h.Take(3).Select(x => (float)System.Math.Round(x, 2)));
-        // A metre past the far end the ground is eased part way; past the blend it is untouched.
+        // A metre past the far end the ground is eased part way; at the 2 m blend it is untouched.
         Assert.InRange(h[3], 30.5f + 0.1f, World.Ground(0f, 40f) - 0.1f);
-        Assert.Equal(World.Ground(0f, 43f), h[4], 3);
+        Assert.Equal(World.Ground(0f, 41f), h[4], 3);
         Assert.Equal("1.00 0.00 0.00", Paint(output, 0));
         Assert.Contains("level with your feet", output);
     }

@@ -34,10 +34,10 @@ public class PeerTests
         const string Cut = "press Keypad0\nstand 0 20\naim 0 100\nwait 5\nclick\nheight 0 100\n";
         const string Config = "[General]\nStep = 0\nClear area = Off\n";
         string vanilla = Host.Run(Cut, Config);
-        Assert.Contains("70 points at the height limit (+8/-8 m)", vanilla);
+        Assert.Contains("35 points at the height limit (+8/-8 m)", vanilla);
         Assert.Equal(World.Ground(0f, 100f) - 8f, Host.Heights(vanilla)[0], 3);
         string limited = Host.Run(Cut, Config, "dymek.dev.OCDheim");
-        Assert.Contains("70 points at the height limit (+1.5/-1 m)", limited);
+        Assert.Contains("35 points at the height limit (+1.5/-1 m)", limited);
         Assert.Equal(World.Ground(0f, 100f) - 1f, Host.Heights(limited)[0], 3);
     }
 

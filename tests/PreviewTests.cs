@@ -11,7 +11,7 @@ public class PreviewTests
     {
         const string Forecasts = "forecast 0 36\nforecast 0 44\n";
         string output = Host.Run(Hill + "window\npreview\n" + Forecasts + "press KeypadDivide\nwait 15\npreview\n" + Forecasts + "press KeypadDivide\nwait 15\n" + Forecasts +
-            "press KeypadDivide\npress KeypadDivide\nwait 15\nclick\nheight 0 36\nheight 0 44\n");
+            "press KeypadDivide\npress KeypadDivide\nwait 15\nclick\nheight 0 36\nheight 0 44\n", "[Size]\nEdge blend = 2\n");
         Assert.Contains("digs 0.14 m · fills 0.06 m", output);
         Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Triangles)\n", output);
         Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Lines)\n", output);
