@@ -60,10 +60,11 @@ internal sealed class Preview : MonoBehaviour
   private MeshRenderer gridRenderer;
   private Mesh gridMesh;
   /// <summary>
-  /// Time.time before which UpdateGrid skips rebuilding while a forecast exists; zero lets the next
-  /// call through.
+  /// Time.time before which UpdateGrid skips rebuilding while a forecast exists or after a failed
+  /// prediction; zero lets the next call through.
   /// </summary>
   private static float nextRefresh;
+  private static bool failed;
 
   /// <summary>
   /// Part of the Signature hash, so changing it makes the next rebuild go ahead even when the plot
@@ -432,9 +433,9 @@ internal sealed class Preview : MonoBehaviour
     // Only terrain mode keeps the ghost mesh; the other modes drop it and show the grid instead.
     if (mode != PreviewMode.Terrain) TerrainGhost.Clear();
 
-    // Inside the refresh window only a missing forecast forces work, so edits show up at most
-    // every 0.2 seconds.
-    if (Time.time < nextRefresh && Forecast != null) return;
+    // Inside the refresh window only a missing forecast that did not just fail forces work, so
+    // edits show up at most every 0.2 seconds.
+    if (Time.time < nextRefresh && (Forecast != null || failed)) return;
     nextRefresh = Time.time + RefreshTime;
 
     var signature = Signature();
@@ -456,12 +457,14 @@ internal sealed class Preview : MonoBehaviour
       Plugin.Log.LogWarning("Preview failed: " + e.GetBaseException().Message);
       gridRenderer.enabled = false;
       Forecast = null;
+      failed = true;
       // The longer back-off stops a failure that repeats from being retried and logged on every
       // refresh.
       nextRefresh = Time.time + 5f;
       return;
     }
     Forecast = result;
+    failed = false;
     // The clear boxes, like the grass below, use the widened region so they match what the tool
     // will actually edit.
     UpdateClearBoxes(edited);
