@@ -21,6 +21,8 @@ internal static class GrassFree
   private static float blend;
   // Dressing tools also keep grass off their dressed edge strip.
   private static bool dressed;
+  // The tool that blend and dressed were set for.
+  private static Tool shownTool;
 
   // Set only while ClutterSystem is generating grass, so the filter below touches
   // nothing else.
@@ -32,13 +34,13 @@ internal static class GrassFree
   {
     // Nothing was shown before and nothing is shown now, so no regrow is needed.
     if (next == null && shape == null) return;
-    // Skip the grass reset when the shape has not noticeably changed.
+    // Skip the grass reset when neither the shape nor the tool has noticeably changed.
     if (next != null && shape != null &&
         (next.Center - shape.Center).sqrMagnitude < 0.04f &&
         Vector3.Angle(next.Forward, shape.Forward) < 2f &&
         Mathf.Abs(next.HalfLength - shape.HalfLength) < 0.01f &&
         Mathf.Abs(next.HalfWidth - shape.HalfWidth) < 0.01f &&
-        next.Circle == shape.Circle &&
+        next.Circle == shape.Circle && tool == shownTool &&
         (next.Field?.Key ?? "") == (shape.Field?.Key ?? "")) return;
 
     // The old area is regrown first so that grass returns where the previous plot was.
@@ -50,6 +52,7 @@ internal static class GrassFree
     // unit.
     blend = tool == Tool.Restore ? 0f : Plugin.EdgeBlend.Value + 1f;
     dressed = Shape.Dressed(tool);
+    shownTool = tool;
     // Reach covers the plot plus its blend margin, or the dress radius if that is larger.
     reach = Mathf.Max(shape.Radius + blend, dressed ? shape.DressRadius : 0f);
 
