@@ -7,7 +7,6 @@
  * and lower limits from a third peer's config.
  */
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using UnityEngine;

@@ -7,7 +7,6 @@
  * textures are built once and reused, and the height measured at repaint is kept so the next frame
  * can keep the window on screen.
  */
-using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -225,7 +224,7 @@ static class HoeWindow
 	}
 
 	// A binding as its modifiers and its main key, joined by " + ".
-	internal static string KeyName(BepInEx.Configuration.KeyboardShortcut shortcut)
+	internal static string KeyName(KeyboardShortcut shortcut)
 	{
 		// An unbound main key hides its modifiers too, so a shortcut with modifiers but no main
 		// key still reads "unbound".
@@ -320,7 +319,7 @@ static class HoeWindow
 		cameraLine = new Line { Text = "Camera facing", Key = KeyName(Plugin.CameraFacingKey.Value), Style = !Compat.FreeCamera ? dim : (Patches.CameraFacing ? on : value) };
 
 		// Until a tool is picked, the heading asks for one.
-		string heading = tool == Tool.None ? "2ndHoe: pick a hoe tool" : $"2ndHoe: {ToolName(tool)}";
+		heading = tool == Tool.None ? "2ndHoe: pick a hoe tool" : $"2ndHoe: {ToolName(tool)}";
 		// Survey status comes first; with no tool or no shape there is no line at all, and
 		// Contents then skips it.
 		string description = survey ? Survey.Status(tool)
@@ -338,7 +337,6 @@ static class HoeWindow
 		y = Mathf.Min(y, Screen.height - lastHeight);
 
 		// Contents reads only these fields, so they must be set before GUILayout.Window runs it.
-		HoeWindow.heading = heading;
 		// the line under the heading says what the shape does; while surveying it also carries the survey's
 		// note and, unless the preview is off, how deep the work digs and fills
 		gradeLine = description;

@@ -8,7 +8,6 @@
  * and crouch can be held off.
  */
 using HarmonyLib;
-using System.Linq;
 using UnityEngine;
 
 namespace SecondHoe

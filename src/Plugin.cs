@@ -643,7 +643,7 @@ public sealed class Plugin : BaseUnityPlugin
 					DressEdges.Value = true; // scrolling turns it on
 					// Works in half metres and snaps to that grid. For example, 1.0 → 1.0·2 + 1 =
 					// 3 → 1.5 m, and a hand-entered 1.2 → 2.4 + 1 = 3.4, rounded to 3 → 1.5.
-					DressWidth.Value = Mathf.Clamp(Mathf.Round((DressWidth.Value * 2f + direction)) / 2f, MinDress, MaxDress);
+					DressWidth.Value = Mathf.Clamp(Mathf.Round(DressWidth.Value * 2f + direction) / 2f, MinDress, MaxDress);
 				}
 				else if (lumpsHeld)
 				{
@@ -673,7 +673,7 @@ public sealed class Plugin : BaseUnityPlugin
 					// Raise Ground, −0.5 → −0.6.
 					var signedMode = heldTool == Tool.Raise;
 					var current = signedMode ? Step.Value : Mathf.Abs(Step.Value);
-					Step.Value = Mathf.Clamp(Mathf.Round((current * 10f) + direction) / 10f, signedMode ? MinRaise : 0f, MaxRaise);
+					Step.Value = Mathf.Clamp(Mathf.Round(current * 10f + direction) / 10f, signedMode ? MinRaise : 0f, MaxRaise);
 				}
 			}
 		}

@@ -10,8 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection.Emit;
 using UnityEngine;
 using HarmonyLib;
 
@@ -214,11 +212,9 @@ namespace SecondHoe
             {
                 string name = Cycle[i].Item1;
                 Piece piece = table.m_pieces.Find(p => p && p.name == name)?.GetComponent<Piece>();
-                Vector2Int index;
-                Piece.PieceCategory category;
                 // A piece also needs a slot in the table, as GetPieceIndex reports; finding it by
                 // name alone is not enough.
-                if (piece && table.GetPieceIndex(piece, out index, out category))
+                if (piece && table.GetPieceIndex(piece, out _, out _))
                 {
                     if (!select || player.SetSelectedPiece(piece)) return Cycle[i].Item2;
                 }
@@ -773,9 +769,7 @@ namespace SecondHoe
             u = Mathf.Clamp(u, -HalfLength, HalfLength);
             if (!Joined) return AnchorY + Slope * (u - AnchorU);
 
-            float slope;
-
-            return Joint(u, out slope);
+            return Joint(u, out _);
         }
 
         // The slope at a point along the path.
@@ -1148,8 +1142,6 @@ namespace SecondHoe
         /// </summary>
         internal string JoinNote = "";
         internal string NearNote = "";
-
-        public Shape() { }
 
         /// <summary>
         /// Harmony field accessors that read Player's private build-piece table and placement

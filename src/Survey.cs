@@ -236,8 +236,8 @@ internal static class Survey
 
         // The hoe's own placement marker gives the ground point. The pin ghost shows there only
         // while no pin is aimed and the build menu is closed.
-        GameObject cage = Shape.Ghost.Invoke(player);
-        Vector3? at = cage ? OnGround(cage.transform.position) : (Vector3?)null;
+        GameObject cage = Shape.Ghost(player);
+        Vector3? at = cage ? OnGround(cage.transform.position) : null;
         Ghost(at, Aimed == null && cage && !Hud.IsPieceSelectionVisible());
 
         // Select or link: the normal use key on an aimed pin.
@@ -589,7 +589,7 @@ internal static class Survey
         {
             // The creator is set as for a hand-placed piece, and the place effect plays at the
             // ground point.
-            piece.SetCreator(player.GetPlayerID(), ((Splatform.IUser)Splatform.PlatformManager.DistributionPlatform.LocalUser).PlatformUserID);
+            piece.SetCreator(player.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
             piece.m_placeEffect.Create(pos, Quaternion.identity, instance.transform);
         }
 
@@ -1541,7 +1541,7 @@ internal static class Survey
         Player local = Player.m_localPlayer;
         if (piece && local)
         {
-            piece.SetCreator(local.GetPlayerID(), ((Splatform.IUser)Splatform.PlatformManager.DistributionPlatform.LocalUser).PlatformUserID);
+            piece.SetCreator(local.GetPlayerID(), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID);
         }
 
         instance.GetComponent<WearNTear>()?.OnPlaced();

@@ -42,7 +42,7 @@ internal static class Trim
         // Does nothing for ZDOID.None, without a scene, or when the instance is not loaded here.
         if (id == ZDOID.None || !ZNetScene.instance) return;
         GameObject go = ZNetScene.instance.FindInstance(id);
-        if ((bool)go) Remove(go);
+        if (go) Remove(go);
     }
 
     private static void Remove(GameObject go)
