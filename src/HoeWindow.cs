@@ -449,9 +449,9 @@ static class HoeWindow
 
 		GUILayout.Space(SlotGap);
 		GUILayout.BeginHorizontal();
-		Entry(undoLine, 336f / 3f);
-		Entry(heightLockLine, 336f / 3f);
-		Entry(cameraLine, 336f / 3f);
+		Entry(undoLine, cellWidth);
+		Entry(heightLockLine, cellWidth);
+		Entry(cameraLine, cellWidth);
 		GUILayout.EndHorizontal();
 		if (Wide.Count > 0) GUILayout.Space(SlotGap);
 		foreach (Line line in Wide) Entry(line, 336f);

@@ -110,7 +110,7 @@ namespace SecondHoe
 
                 // a strip is cleared half a metre beyond its trim width, either whole
                 // or, when clearing is off, side by side
-                float reach = stripMode ? Trim.StripWidth() + 0.5f : 0f;
+                float reach = stripMode ? Trim.StripWidth() + TreeMargin : 0f;
                 bool devsMove = Plugin.Clear.Value == ClearMode.NoDrops;
                 // The Restore tool never clears. A whole clear uses the shape widened by the reach
                 // in strip mode, and the cleanup shape otherwise.
@@ -313,12 +313,11 @@ namespace SecondHoe
 
         // while the wheel is captured, the game reads no scrolling
         [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetMouseScrollWheel))]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static class Wheel
         {
             /// <summary>
-            /// Priority 800 is Harmony's First level, so this prefix runs ahead of lower priority
-            /// prefixes on the wheel.
+            /// Priority First runs this prefix ahead of lower priority prefixes on the wheel.
             /// </summary>
             private static bool Prefix(ref float __result)
             {

@@ -253,20 +253,17 @@ public sealed class Plugin : BaseUnityPlugin
 			new ConfigDescription("Width in metres of the Dress edges strip on each side of the area. Hold the " +
 				"Dress edges key and turn the mouse wheel to change it (0.5 m a notch).",
 				new AcceptableValueRange<float>(MinDress, MaxDress)));
-		// The accepted range here is MaxDress..200, so Range can't go below 10 m.
 		Range = Config.Bind("General", "Range", 50f,
 			new ConfigDescription("Metres. Undo only undoes edits this close to you; Survey looks for pins this " +
 				"close to you when you start, and a survey's pins stay this close to its first pin.",
-				new AcceptableValueRange<float>(MaxDress, 200f)));
+				new AcceptableValueRange<float>(10f, 200f)));
 		MaxAreaPins = Config.Bind("Survey", "Max pins (Level/Raise)", 12,
 			new ConfigDescription("Most pins one Level Ground / Raise Ground survey can have (at least 3).",
 				new AcceptableValueRange<int>(3, 100)));
-		// The default reuses MaxLength, 30 pins, while the accepted range is 2..200.
-		MaxRoadPins = Config.Bind("Survey", "Max pins (Pathen/Paved Road)", MaxLength,
+		MaxRoadPins = Config.Bind("Survey", "Max pins (Pathen/Paved Road)", 30,
 			new ConfigDescription("Most pins one Pathen / Paved Road survey can have (at least 2).",
 				new AcceptableValueRange<int>(2, 200)));
-		// The default reuses MaxWidth, 10 edits; 0 turns the history off.
-		UndoHistory = Config.Bind("General", "Undo history", MaxWidth,
+		UndoHistory = Config.Bind("General", "Undo history", 10,
 			new ConfigDescription("How many of your 2ndHoe edits can be undone (Undo modifier + click). " +
 				"Only edits within [General] Range of you are undone, newest first. Cleared trees and " +
 				"rocks don't come back. 0 = off.", new AcceptableValueRange<int>(0, 50)));
@@ -293,8 +290,7 @@ public sealed class Plugin : BaseUnityPlugin
 			"material's floor pieces (biggest that fit; spots that already have a piece are kept, and overlaps " +
 			"are offset a few mm so they don't flicker). Costs normal materials unless [General] No stone cost " +
 			"is on. Undo removes them.");
-		// The default reuses MinLumps, 0.05 m.
-		PavingLift = Config.Bind("Paving", "Paving lift", MinLumps,
+		PavingLift = Config.Bind("Paving", "Paving lift", 0.05f,
 			new ConfigDescription("How far the paving's top sits above the path, in metres (Stone Floor and " +
 				"Grausten 0.1 m more, Black Marble 0.05 m more, as with trim).", new AcceptableValueRange<float>(0f, 0.5f)));
 		TrimMaterial = Config.Bind("Trim", "Trim material", SecondHoe.TrimMaterial.Off,
@@ -318,11 +314,11 @@ public sealed class Plugin : BaseUnityPlugin
 			"both legs.");
 		LookAhead = Config.Bind("Slope", "Look ahead", false,
 			"Pathen and Paved Road: works out the grade from the ground under the area plus [Slope] Look ahead range ahead and behind (a straight line fitted through it all) instead of just the area's two ends, so bumps and dips at the ends don't swing it. Smoother on switchbacks and long climbs. Only the grade comes from it; heights still come from the ground under the area.");
-		// Limits 0.5..5 match MinLookRange and MaxLookRange, which the wheel clamps to.
+		// The limits are the ones the wheel clamps to.
 		LookAheadRange = Config.Bind("Slope", "Look ahead range", 1f,
 			new ConfigDescription("How far Look ahead looks past each end of the area, in area lengths (1 = one " +
 				"area length ahead and one behind). Hold the Look ahead key and turn the mouse wheel to change it (0.5 a notch).",
-				new AcceptableValueRange<float>(0.5f, 5f)));
+				new AcceptableValueRange<float>(MinLookRange, MaxLookRange)));
 		PreviewSurface = Config.Bind("Window", "Preview cycle: Surface", true,
 			"Surface is one of the previews the Toggle preview key cycles through.");
 		PreviewGrid = Config.Bind("Window", "Preview cycle: Grid", true,

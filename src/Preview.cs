@@ -497,7 +497,7 @@ internal sealed class Preview : MonoBehaviour
       var key = Key(Mathf.RoundToInt(p.x), Mathf.RoundToInt(p.z));
       if (gridIndex.ContainsKey(key)) continue; // several samples can map to one tile
       gridIndex[key] = gridPoints.Count;
-      gridPoints.Add(p + Vector3.up * 0.05f);
+      gridPoints.Add(p + Vector3.up * GridLift);
 
       // Unchanged points show white; cuts shade toward red and fills toward blue
       // with the size of the change.

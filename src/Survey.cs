@@ -619,7 +619,7 @@ internal static class Survey
             Radius = road ? Mathf.Clamp(Plugin.Width.Value * 0.5f, MinRadius, MaxRadius) : 0f
         };
         // Every pin zdo gets the 2ndHoe_freetrim flag, both here and in Restand.
-        view.GetZDO().Set("2ndHoe_freetrim", true);
+        view.GetZDO().Set(Trim.FreeTag, true);
         // Added to Pins and ById at once, so links made later in the same Place call resolve it
         // before the next Scan.
         Pins.Add(pin);
@@ -1552,7 +1552,7 @@ internal static class Survey
             return false;
         }
 
-        view.GetZDO().Set("2ndHoe_freetrim", true);
+        view.GetZDO().Set(Trim.FreeTag, true);
         ZNetView old = pin.View;
         pin.View = view;
         pin.Pos = pos + Lift;

@@ -214,7 +214,7 @@ internal static class Trim
     /// Trim is laid only with a nonzero material, the Rectangle brush, and the Path or Pave tool.
     /// </summary>
     internal static bool Applies(Tool tool) =>
-        (int)Plugin.TrimMaterial.Value != 0 && Plugin.Brush.Value == BrushShape.Rectangle
+        Plugin.TrimMaterial.Value != TrimMaterial.Off && Plugin.Brush.Value == BrushShape.Rectangle
         && tool is Tool.Path or Tool.Pave;
 
     /// <summary>
