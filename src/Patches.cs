@@ -111,14 +111,14 @@ namespace SecondHoe
                 // a strip is cleared half a metre beyond its trim width, either whole
                 // or, when clearing is off, side by side
                 float reach = stripMode ? Trim.StripWidth() + TreeMargin : 0f;
-                bool devsMove = Plugin.Clear.Value == ClearMode.NoDrops;
+                bool noDrops = Plugin.Clear.Value == ClearMode.NoDrops;
                 // The Restore tool never clears. A whole clear uses the shape widened by the reach
                 // in strip mode, and the cleanup shape otherwise.
                 if (Plugin.Clear.Value != ClearMode.Off && tool != Tool.Restore)
-                    Clearing.Run(__instance, stripMode ? shape.Widened(reach) : cleanup, devsMove);
+                    Clearing.Run(__instance, stripMode ? shape.Widened(reach) : cleanup, noDrops);
                 else if (stripMode)
                     foreach (int side in new[] { -1, 1 })
-                        Clearing.Run(__instance, shape.Strip(side, reach), devsMove);
+                        Clearing.Run(__instance, shape.Strip(side, reach), noDrops);
 
                 Undo.Edit edit;
                 // Paving and trim run only when Terrain.Apply returns an edit. Paving adds the ids

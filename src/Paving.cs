@@ -200,13 +200,13 @@ namespace SecondHoe
         /// by fu columns from the given corner. It fails if it runs off the grid or meets a taken
         /// cell.
         /// </summary>
-        private static bool Fits(bool[,] taken, int c, int r, int fv, int fu)
+        private static bool Fits(bool[,] taken, int r, int c, int fv, int fu)
         {
-            if (c + fv > taken.GetLength(0) || r + fu > taken.GetLength(1))
+            if (r + fv > taken.GetLength(0) || c + fu > taken.GetLength(1))
                 return false;
             for (int a = 0; a < fv; a++)
                 for (int b = 0; b < fu; b++)
-                    if (taken[c + a, r + b])
+                    if (taken[r + a, c + b])
                         return false;
             return true;
         }
@@ -215,13 +215,13 @@ namespace SecondHoe
         // ground height
         private static bool Occupied(Shape shape, Quaternion flat, float v, float u)
         {
-            Vector3 far = shape.At(u, v);
-            far.y = shape.Surface(u, v);
+            Vector3 center = shape.At(u, v);
+            center.y = shape.Surface(u, v);
             // A small box at the cell's ground height, turned to the shape's forward, on all
             // layers with triggers ignored. Any collider belonging to a Piece marks the cell.
-            int c = Physics.OverlapBoxNonAlloc(far, new Vector3(0.2f, 0.4f, 0.2f), Hits, flat,
+            int count = Physics.OverlapBoxNonAlloc(center, new Vector3(0.2f, 0.4f, 0.2f), Hits, flat,
                 -1, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < c; i++)
+            for (int i = 0; i < count; i++)
                 if (Hits[i] && Hits[i].GetComponentInParent<Piece>())
                     return true;
             return false;
@@ -240,9 +240,9 @@ namespace SecondHoe
             // Shrunk by 0.05 m on each side so pieces only touching the footprint's edge are not
             // counted. X spans across and Z spans along.
             var half = new Vector3(fv * 0.5f - 0.05f, 0.5f, fu * 0.5f - 0.05f);
-            int c = Physics.OverlapBoxNonAlloc(center, half, Hits, rot,
+            int count = Physics.OverlapBoxNonAlloc(center, half, Hits, rot,
                 -1, QueryTriggerInteraction.Ignore);
-            for (int i = 0; i < c; i++)
+            for (int i = 0; i < count; i++)
             {
                 var piece = Hits[i] ? Hits[i].GetComponentInParent<Piece>() : null;
                 var view = piece ? piece.GetComponent<ZNetView>() : null;
@@ -266,9 +266,9 @@ namespace SecondHoe
         {
             // CanAfford returns a reason when the player cannot pay. That reason becomes Run's
             // stop note, and nothing is placed.
-            string short_ = Trim.CanAfford(player, tile.Piece);
-            if (short_ != null)
-                return short_;
+            string reason = Trim.CanAfford(player, tile.Piece);
+            if (reason != null)
+                return reason;
             var m = tile.Measure;
             // Faces the shape's along direction at this point over the tile's length. A turned
             // tile gets a further −90° yaw.

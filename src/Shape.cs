@@ -206,17 +206,17 @@ namespace SecondHoe
             if (!table) return SecondHoe.Tool.None;
 
             Tool current = fromStart ? SecondHoe.Tool.None : Tool(player);
-            int start = Array.FindIndex(Cycle, c => c.Item2 == current) + 1;
+            int start = Array.FindIndex(Cycle, c => c.tool == current) + 1;
 
             for (int i = start; i < Cycle.Length; i++)
             {
-                string name = Cycle[i].Item1;
+                string name = Cycle[i].prefab;
                 Piece piece = table.m_pieces.Find(p => p && p.name == name)?.GetComponent<Piece>();
                 // A piece also needs a slot in the table, as GetPieceIndex reports; finding it by
                 // name alone is not enough.
                 if (piece && table.GetPieceIndex(piece, out _, out _))
                 {
-                    if (!select || player.SetSelectedPiece(piece)) return Cycle[i].Item2;
+                    if (!select || player.SetSelectedPiece(piece)) return Cycle[i].tool;
                 }
             }
             return SecondHoe.Tool.None;
@@ -549,7 +549,7 @@ namespace SecondHoe
                 }
             }
 
-            // Single near joint. Despite its name, newSlope is a height change: the fitted
+            // Single near joint. rise is a height change: the fitted
             // gradient times the distance left, or else the far end's ground minus the joint
             // height. Changes under SlopeThreshold give a flat grade, and larger ones become rise
             // per metre capped at limit. Example: a joint 10 m high, far ground at 12 m and 8 m
@@ -560,10 +560,10 @@ namespace SecondHoe
 
                 float toNear = HalfLength - nearEnd;
 
-                float newSlope = fitted ? fitB * toNear : EndHeight(HalfLength) - hN;
-                newNear = Mathf.Abs(newSlope) < Plugin.SlopeThreshold.Value ? 0 : Mathf.Clamp(newSlope / Mathf.Max(0.5f, toNear), -limit, limit);
-                TooSteep = Mathf.Abs(newSlope) >= Plugin.SlopeThreshold.Value && Mathf.Abs(newSlope / Mathf.Max(0.5f, toNear)) > limit + 0.0001f;
-                GroundSlope = newSlope / Mathf.Max(0.5f, toNear);
+                float rise = fitted ? fitB * toNear : EndHeight(HalfLength) - hN;
+                newNear = Mathf.Abs(rise) < Plugin.SlopeThreshold.Value ? 0 : Mathf.Clamp(rise / Mathf.Max(0.5f, toNear), -limit, limit);
+                TooSteep = Mathf.Abs(rise) >= Plugin.SlopeThreshold.Value && Mathf.Abs(rise / Mathf.Max(0.5f, toNear)) > limit + 0.0001f;
+                GroundSlope = rise / Mathf.Max(0.5f, toNear);
                 // The switch from the road's slope to the new grade takes half the remaining
                 // distance, kept between 0.01 and 3 m. Target and SlopeAt stop reading Slope and
                 // AnchorY once Joined, so the values set here describe the result.
@@ -575,14 +575,14 @@ namespace SecondHoe
             else if (cutFar && !cutNear)
             {
                 // Single far joint, worked from the far end backward. toFar is the distance from
-                // the near end to where the eased part starts, and newSlope is the ground change
+                // the near end to where the eased part starts, and rise is the ground change
                 // over it going backward. newFar is therefore a backward gradient, and Slope is
                 // its negation.
                 float toFar = (landFar ? landF : uF) + HalfLength;
-                float newSlope = fitted ? -fitB * toFar : EndHeight(-HalfLength) - hF;
-                newFar = Mathf.Abs(newSlope) < Plugin.SlopeThreshold.Value ? 0 : Mathf.Clamp(newSlope / Mathf.Max(0.5f, toFar), -limit, limit);
-                TooSteep = Mathf.Abs(newSlope) >= Plugin.SlopeThreshold.Value && Mathf.Abs(newSlope / Mathf.Max(0.5f, toFar)) > limit + 0.0001f;
-                GroundSlope = newSlope / Mathf.Max(0.5f, toFar);
+                float rise = fitted ? -fitB * toFar : EndHeight(-HalfLength) - hF;
+                newFar = Mathf.Abs(rise) < Plugin.SlopeThreshold.Value ? 0 : Mathf.Clamp(rise / Mathf.Max(0.5f, toFar), -limit, limit);
+                TooSteep = Mathf.Abs(rise) >= Plugin.SlopeThreshold.Value && Mathf.Abs(rise / Mathf.Max(0.5f, toFar)) > limit + 0.0001f;
+                GroundSlope = rise / Mathf.Max(0.5f, toFar);
                 easeFar = Mathf.Clamp(toFar * 0.5f, 0.01f, 3f);
                 Slope = -newFar;
                 AnchorY = hF;
@@ -967,7 +967,7 @@ namespace SecondHoe
         {
             float span = HalfLength + 2 * HalfLength * Plugin.LookAheadRange.Value;
             int steps = Mathf.Max(2, Mathf.CeilToInt(2 * span));
-            double su = 0, suu = 0, sh = 0, su2 = 0;
+            double su = 0, suu = 0, sh = 0, suh = 0;
             int hits = 0;
             for (int s = 0; s <= steps; s++)
             {
@@ -976,13 +976,13 @@ namespace SecondHoe
                 {
                     float height;
                     if (!GroundHeight(At(u, v * HalfWidth), out height)) continue;
-                    su += u; sh += height; suu += u * u; su2 += u * height; hits++;
+                    su += u; sh += height; suu += u * u; suh += u * height; hits++;
                 }
             }
             a = b = 0;
             double d = hits * suu - su * su;
             if (hits < 4 || Math.Abs(d) < 1e-6) return false;
-            b = (float)((hits * su2 - su * sh) / d);
+            b = (float)((hits * suh - su * sh) / d);
             a = (float)((sh - b * su) / hits);
             return true;
         }
@@ -1153,7 +1153,7 @@ namespace SecondHoe
         /// <summary>
         /// The order NextTool steps through; each prefab name maps to the same tool as in Tool.
         /// </summary>
-        private static readonly (string, Tool)[] Cycle =
+        private static readonly (string prefab, Tool tool)[] Cycle =
         {
             ("mud_road_v2", SecondHoe.Tool.Level),
             ("raise_v2", SecondHoe.Tool.Raise),

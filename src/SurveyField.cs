@@ -84,9 +84,9 @@ namespace SecondHoe
 
         /// <summary>
         /// Packs a pair into one long with the smaller value in the high half, so the order of the
-        /// pair doesn't matter: ba(5,3) and ba(3,5) both give (3&lt;&lt;32)|5.
+        /// pair doesn't matter: PairKey(5,3) and PairKey(3,5) both give (3&lt;&lt;32)|5.
         /// </summary>
-        internal static long ba(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+        internal static long PairKey(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
 
         // Metres outside the shape; 0 on or inside it.
         internal float Outside(Vector3 p)
@@ -282,7 +282,7 @@ namespace SecondHoe
             bool Valid(int a, int b)
             {
                 // An edge can't be added twice.
-                if (a == b || has.Contains(ba(a, b))) return false;
+                if (a == b || has.Contains(PairKey(a, b))) return false;
                 var x = pts[a]; var y = pts[b];
                 // Outline sides are exempt from the midpoint test, because their midpoints lie on
                 // the boundary, where InPoly can go either way.
@@ -316,15 +316,15 @@ namespace SecondHoe
                 }
                 return true;
             }
-            void AddEdge(int a, int b) { edges.Add((a, b)); has.Add(ba(a, b)); }
+            void AddEdge(int a, int b) { edges.Add((a, b)); has.Add(PairKey(a, b)); }
             // A forced wire that fails Valid is dropped without any error.
             foreach (var (a, b) in forced) if (Valid(a, b)) AddEdge(a, b);
-            var cand = new List<(int, int, float)>();
+            var cand = new List<(int, int, float sqrDistance)>();
             for (int i = 0; i < n; i++)
                 for (int j = i + 1; j < n; j++)
                     cand.Add((i, j, (pts[i] - pts[j]).sqrMagnitude));
             // Shortest pairs first, which favours compact triangles over long slivers.
-            cand.Sort((a, b) => a.Item3.CompareTo(b.Item3));
+            cand.Sort((a, b) => a.sqrDistance.CompareTo(b.sqrDistance));
             foreach (var (a, b, _) in cand) if (Valid(a, b)) AddEdge(a, b);
 
             var adj = new Dictionary<int, HashSet<int>>();

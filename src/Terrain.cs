@@ -369,12 +369,12 @@ namespace SecondHoe
                         // A paint-only stroke of any tool except Raise also reaches cells up to
                         // PaintReach outside the disc at zero weight, so those cells are
                         // snapshotted and collected for painting.
-                        bool dressOutside = shape.PaintOnly &&
+                        bool paintOutside = shape.PaintOnly &&
                             tool != Tool.Raise && off <= PaintReach;
                         // The snapshot is taken before any write to this vertex, both the dressing
                         // just below and the shaping later in Shape, so undo returns the state
                         // from before the stroke.
-                        if (snap != null && (dressHere || weight > 0f || dressOutside))
+                        if (snap != null && (dressHere || weight > 0f || paintOutside))
                         {
                             Record(compiler, snap, i);
                         }
@@ -394,7 +394,7 @@ namespace SecondHoe
                         }
                         // Cells outside both the weighted area and the paint reach stop here,
                         // after any dressing.
-                        if (weight <= 0f && !dressOutside)
+                        if (weight <= 0f && !paintOutside)
                         {
                             continue;
                         }

@@ -66,7 +66,7 @@ namespace SecondHoe
                 if (!Heights.TryGetValue(hmap, out var list)) Heights[hmap] = list = new List<(int, float)>();
                 // Stored relative to the heightmap: a point at y 35 over a heightmap placed at y
                 // 30 becomes 5.
-                list.Add((index, forecast.Points[i].Item1.y - hmap.transform.position.y));
+                list.Add((index, forecast.Points[i].point.y - hmap.transform.position.y));
             }
             foreach (var (hmap, vertex, paint) in forecast.Paint)
             {

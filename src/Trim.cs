@@ -226,7 +226,7 @@ internal static class Trim
         internal string Name;
 
         /// <summary>Pieces to use and the length each covers; zero means the length is read from the piece.</summary>
-        internal (int row, string prefab)[] Pieces;
+        internal (int cells, string prefab)[] Pieces;
 
         /// <summary>Sits just above the surface, whatever the setting.</summary>
         internal bool Flush;
@@ -286,7 +286,7 @@ internal static class Trim
 
         // Height comes from the mesh rather than the collider if there is a mesh.
         any = false;
-        Bounds lift = bounds;
+        Bounds colliders = bounds;
         foreach (MeshRenderer r in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
             MeshFilter mf = r.GetComponent<MeshFilter>();
@@ -301,33 +301,33 @@ internal static class Trim
         }
 
         Measures[prefab.name] = cached;
-        Plugin.Log.LogInfo($"Trim piece {prefab.name}: colliders {lift.size} at {lift.center}, model height {cached.Size.y:0.00} at {cached.Center.y:0.00}, length along {(cached.AlongX ? "x" : "z")}");
+        Plugin.Log.LogInfo($"Trim piece {prefab.name}: colliders {colliders.size} at {colliders.center}, model height {cached.Size.y:0.00} at {cached.Center.y:0.00}, length along {(cached.AlongX ? "x" : "z")}");
         return cached;
     }
 
-    private static List<(int row, GameObject prefab, Piece piece, Measure m)> Resolve(Spec spec)
+    private static List<(int cells, GameObject prefab, Piece piece, Measure m)> Resolve(Spec spec)
     {
-        List<(int row, GameObject prefab, Piece piece, Measure m)> list = new();
-        foreach ((int row, string name) in spec.Pieces)
+        List<(int cells, GameObject prefab, Piece piece, Measure m)> list = new();
+        foreach ((int cells, string name) in spec.Pieces)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(name);
             // Prefabs missing from this game, or without a Piece, are skipped; the list can end up
             // empty.
             if (!prefab || !prefab.GetComponent<Piece>()) continue;
             Measure m = MeasureOf(prefab);
-            // A zero row becomes the length rounded to whole metres, at least 1: a length of 1.6
+            // A zero count becomes the length rounded to whole metres, at least 1: a length of 1.6
             // gives 2, and 0.3 gives 1.
-            list.Add((row > 0 ? row : Mathf.Max(1, Mathf.RoundToInt(m.Length)), prefab, prefab.GetComponent<Piece>(), m));
+            list.Add((cells > 0 ? cells : Mathf.Max(1, Mathf.RoundToInt(m.Length)), prefab, prefab.GetComponent<Piece>(), m));
         }
         // Longest first, so Run's FindIndex returns the longest piece that fits.
-        list.Sort((a, b) => b.row.CompareTo(a.row));
+        list.Sort((a, b) => b.cells.CompareTo(a.cells));
         return list;
     }
 
     /// <summary>
     /// Thickest piece in the set, or 0 for an empty list.
     /// </summary>
-    private static float Thickness(List<(int row, GameObject prefab, Piece piece, Measure m)> pieces)
+    private static float Thickness(List<(int cells, GameObject prefab, Piece piece, Measure m)> pieces)
     {
         float t = 0f;
         foreach ((int _, GameObject _, Piece _, Measure m) in pieces) t = Mathf.Max(t, m.Thickness);
@@ -338,7 +338,7 @@ internal static class Trim
     internal static float StripWidth()
     {
         if (!Specs.TryGetValue(Plugin.TrimMaterial.Value, out Spec spec) || !ZNetScene.instance) return 0f;
-        List<(int row, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
+        List<(int cells, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
         // Thickest piece plus 0.3 m: pieces 0.5 m thick give 0.8.
         return pieces.Count == 0 ? 0f : Thickness(pieces) + 0.3f;
     }
@@ -347,7 +347,7 @@ internal static class Trim
     {
         // Null means there is nothing to report; otherwise the return value is the status text.
         if (!Specs.TryGetValue(Plugin.TrimMaterial.Value, out Spec spec) || !ZNetScene.instance) return null;
-        List<(int row, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
+        List<(int cells, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
         if (pieces.Count == 0) return $"trim: no {spec.Name} pieces in this game";
 
         float t = Thickness(pieces);
@@ -366,7 +366,7 @@ internal static class Trim
         {
             // The centre of this side's trim line: negative on one side, positive on the other.
             float v = side * (shape.HalfWidth + t * 0.5f);
-            bool[] one = new bool[steps];
+            bool[] free = new bool[steps];
             for (int i = 0; i < steps; i++)
             {
                 float u = -shape.HalfLength + i + 0.5f;
@@ -374,32 +374,32 @@ internal static class Trim
                 // Each probe sits at the middle of its cell, at the surface height of the strip's
                 // edge.
                 probe.y = shape.Surface(u, side * shape.HalfWidth);
-                one[i] = !Occupied(probe, flat, t);
+                free[i] = !Occupied(probe, flat, t);
             }
 
             for (int i = 0; i < steps && stop == null;)
             {
-                if (!one[i]) { i++; continue; }
+                if (!free[i]) { i++; continue; }
                 int run = 0;
-                while (i + run < steps && one[i + run]) run++;
+                while (i + run < steps && free[i + run]) run++;
                 for (; run > 0 && stop == null; )
                 {
                     // Longest piece whose length fits in what is left of this free stretch.
-                    int index = pieces.FindIndex(p => p.row <= run);
+                    int index = pieces.FindIndex(p => p.cells <= run);
                     float start = i;
                     if (index < 0) // every piece is longer than what is left of the run, so the
                     {              // shortest is laid to end where the run ends, kept inside the edge
                         index = pieces.Count - 1;
-                        int w = pieces[index].row;
+                        int w = pieces[index].cells;
                         // Example: 10 cells, a one-cell stretch at i = 9, and a shortest piece of
                         // 2 give start 8, so the piece covers cells 8 and 9. With fewer cells than
                         // the piece, it is centred: 1 cell and w = 2 give -0.5.
                         start = steps >= w ? Mathf.Clamp(i + run - w, 0, steps - w) : (steps - w) * 0.5f;
                     }
-                    (int row, GameObject prefab, Piece piece, Measure m) = pieces[index];
-                    // Centre of the piece along the strip: HalfLength 5, start 2 and row 2 give
+                    (int cells, GameObject prefab, Piece piece, Measure m) = pieces[index];
+                    // Centre of the piece along the strip: HalfLength 5, start 2 and cells 2 give
                     // -2.
-                    float along = -shape.HalfLength + start + row * 0.5f;
+                    float along = -shape.HalfLength + start + cells * 0.5f;
                     int before = placed.Count;
                     stop = Place(player, shape, spec, prefab, piece, m, along, v, placed);
                     if (stop != null) break;
@@ -407,7 +407,7 @@ internal static class Trim
                     // not counted.
                     done += placed.Count - before;
                     // Moves on by at least one cell each time, so the loop always ends.
-                    int used = Mathf.Min(row, run);
+                    int used = Mathf.Min(cells, run);
                     i += used;
                     run -= used;
                 }
@@ -451,11 +451,11 @@ internal static class Trim
         // turn so that axis lies along the edge.
         Quaternion rot = Quaternion.LookRotation(shape.AlongAt(u, side * shape.HalfWidth, m.Length))
             * (m.AlongX ? Quaternion.Euler(0f, -90f, 0f) : Quaternion.identity);
-        Vector3 chamfer = shape.At(u, v);
-        chamfer.y = ExpectedTop(shape, spec, m, u, side);
+        Vector3 top = shape.At(u, v);
+        top.y = ExpectedTop(shape, spec, m, u, side);
         // Offsets by the rotated top-centre of the piece so that point lands on the edge at the
         // expected top height.
-        Vector3 pos = chamfer - rot * new Vector3(m.Center.x, m.Center.y + m.Size.y * 0.5f, m.Center.z);
+        Vector3 pos = top - rot * new Vector3(m.Center.x, m.Center.y + m.Size.y * 0.5f, m.Center.z);
         ZDO made = Build(player, prefab, piece, pos, rot, placed);
         // Only stamped when a valid ZDO exists; stamped pieces become visible to Clean and
         // SnapOffset.
@@ -480,7 +480,7 @@ internal static class Trim
     internal static float SnapOffset(Shape shape)
     {
         if (!Plugin.JoinRoad.Value || !Specs.TryGetValue(Plugin.TrimMaterial.Value, out Spec spec) || !ZNetScene.instance) return 0f;
-        List<(int row, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
+        List<(int cells, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
         if (pieces.Count == 0) return 0f;
         // c is how far the new trim line's centre would sit from the centre line.
         float c = shape.HalfWidth + Thickness(pieces) * 0.5f;
