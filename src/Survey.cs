@@ -236,9 +236,9 @@ internal static class Survey
 
         // The hoe's own placement marker gives the ground point. The pin ghost shows there only
         // while no pin is aimed and the build menu is closed.
-        GameObject cage = Shape.Ghost(player);
-        Vector3? at = cage ? OnGround(cage.transform.position) : null;
-        Ghost(at, Aimed == null && cage && !Hud.IsPieceSelectionVisible());
+        GameObject marker = Shape.Ghost(player);
+        Vector3? at = marker ? OnGround(marker.transform.position) : null;
+        Ghost(at, Aimed == null && marker && !Hud.IsPieceSelectionVisible());
 
         // Select or link: the normal use key on an aimed pin.
         if (Aimed != null && ZInput.GetButtonDown("Use"))

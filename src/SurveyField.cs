@@ -514,12 +514,12 @@ namespace SecondHoe
                     nc.G = ax * ((nb.H - na.H) / rl) + side * Vector2.Dot(nc.G, side);
                 }
             }
-            // A local list that shadows the pts field, used here only for the bounds.
-            var pts = new List<Vector2>();
-            foreach (var n in nodes) pts.Add(n.P);
+            // The pins' points, used here only for the bounds.
+            var points = new List<Vector2>();
+            foreach (var n in nodes) points.Add(n.P);
             // Padding by the half width makes the bounds cover the whole ribbon and not just the
             // centreline.
-            Bounds(pts.ToArray(), halfWidth);
+            Bounds(points.ToArray(), halfWidth);
             Note = string.Format("{0} segment{1}, {2} m wide{3}", segs.Count, segs.Count == 1 ? "" : "s", Plugin.Width.Value,
                 Plugin.LookAhead.Value ? ", looking ahead" : "");
             Key = string.Format("R{0};", Plugin.Width.Value) + string.Join(";", nodes.ConvertAll(n => string.Format("{0:0.0},{1:0.0}", n.P.x, n.P.y)));
@@ -587,10 +587,9 @@ namespace SecondHoe
             if (near != null) return near.At(spot);
 
             var o = nearest.na; var n = nearest.nb;
-            float a0 = o.R, a1 = n.R;
             // the curve runs between the edges of the two ends' radii, at most half the run each
-            float l0 = Mathf.Min(a0, len * 0.5f);
-            float l1 = Mathf.Max(l0, len - Mathf.Min(a1, len * 0.5f));
+            float l0 = Mathf.Min(o.R, len * 0.5f);
+            float l1 = Mathf.Max(l0, len - Mathf.Min(n.R, len * 0.5f));
             float span = l1 - l0;
             // When the radii meet, each half of the segment takes the plane of the nearer end.
             if (span < 0.01f)

@@ -482,11 +482,11 @@ internal static class Trim
         if (!Plugin.JoinRoad.Value || !Specs.TryGetValue(Plugin.TrimMaterial.Value, out Spec spec) || !ZNetScene.instance) return 0f;
         List<(int cells, GameObject prefab, Piece piece, Measure m)> pieces = Resolve(spec);
         if (pieces.Count == 0) return 0f;
-        // c is how far the new trim line's centre would sit from the centre line.
-        float c = shape.HalfWidth + Thickness(pieces) * 0.5f;
+        // How far the new trim line's centre would sit from the centre line.
+        float stripFar = shape.HalfWidth + Thickness(pieces) * 0.5f;
         int material = (int)Plugin.TrimMaterial.Value;
 
-        Vector3 area = new(c + 1.5f, 30f, shape.HalfLength + 2f);
+        Vector3 area = new(stripFar + 1.5f, 30f, shape.HalfLength + 2f);
         int n = Physics.OverlapBoxNonAlloc(new Vector3(shape.Center.x, shape.AnchorY, shape.Center.z), area, Near,
             Quaternion.LookRotation(shape.Forward), ~0, QueryTriggerInteraction.Collide);
         HashSet<GameObject> seen = new();
@@ -508,9 +508,9 @@ internal static class Trim
             // A looser 8-degree limit than Clean's 5 degrees.
             if (Mathf.Min(skew, 180f - skew) > 8f) continue; // not running along our line
             float v = shape.V(go.transform.TransformPoint(m.Center));
-            // Our line sits out at c from the centre line; measure the gap between that and where
-            // the other one is, and skip anything more than a metre off either way.
-            float gap = v - Mathf.Sign(v) * c;
+            // Our line sits out at stripFar from the centre line; measure the gap between that and
+            // where the other one is, and skip anything more than a metre off either way.
+            float gap = v - Mathf.Sign(v) * stripFar;
             if (Mathf.Abs(gap) > 1f) continue;
             sum += gap;
             found++;
