@@ -7,7 +7,7 @@ public class ClearTests
     const string Click = "press Keypad0\nstand 40 -30\naim 40 -40\nwait 5\n";
 
     static string[] Names(string output) =>
-        output.Split('\n').Where(l => l.StartsWith("object ")).Select(l => l.Split(' ')[1]).OrderBy(n => n, System.StringComparer.Ordinal).ToArray();
+        Host.Lines(output, "object ").Select(l => l.Split(' ')[1]).OrderBy(n => n, System.StringComparer.Ordinal).ToArray();
 
     [Fact]
     public void DropsDestroysWhatIsInTheAreaAndLeavesItsDrops()

@@ -7,7 +7,7 @@ public class ClickTests
     const string On = "press Keypad0\n";
     const string AimMode = "press Keypad9\n";
 
-    static string Paint(string output, int line) => Host.Ground(output)[line].Split("paint ")[1].Trim();
+    static string Paint(string output, int line) => Host.Lines(output, "height ")[line].Split("paint ")[1].Trim();
 
     [Fact]
     public void LevelToFeetMovesByStepAndBlendsTheEdge()
@@ -123,7 +123,7 @@ public class ClickTests
         string output = Host.Run(On + "stand -95 -95\naim -100 -100\nclick\nheight -100 -100\n");
         Assert.Equal(new[] { "[TopLeft] 2ndHoe on (4 x 6 m)", "[Center] $msg_privatezone" }, Host.Messages(output));
         Assert.Equal(World.Ground(-100f, -100f), Host.Heights(output)[0], 3);
-        Assert.EndsWith("paint 0.00 0.00 0.00", Host.Ground(output)[0]);
+        Assert.EndsWith("paint 0.00 0.00 0.00", Host.Lines(output, "height ")[0]);
     }
 
     [Fact]
@@ -150,7 +150,7 @@ public class ClickTests
             "[General]\nStep = 0\n");
         // Levelled to the feet kept with the lock (30.5 m), not to where the player stands (30 m).
         Assert.Equal(30.5f, Host.Heights(output)[0], 3);
-        Assert.EndsWith("paint 0.00 0.00 0.00", Host.Ground(output)[1]);
+        Assert.EndsWith("paint 0.00 0.00 0.00", Host.Lines(output, "height ")[1]);
         string[] messages = Host.Messages(output);
         Assert.Equal(3, messages.Count(m => m.StartsWith("[Center] 2ndHoe: area locked")));
         Assert.Equal(3, messages.Count(m => m.Contains("unlocked") || m.Contains("released")));

@@ -39,8 +39,8 @@ static class Host
     public static float[] Heights(string output) =>
         Regex.Matches(output, @"^height \S+ \S+: (\S+)", RegexOptions.Multiline).Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
 
-    // The height lines themselves (height and paint), in order.
-    public static string[] Ground(string output) => output.Split('\n').Where(l => l.StartsWith("height ")).ToArray();
+    // The lines that start with a prefix (such as "height " for the height and paint), in order.
+    public static string[] Lines(string output, string prefix) => output.Split('\n').Where(l => l.StartsWith(prefix)).ToArray();
 
     public static string[] Messages(string output) => output.Split('\n').Where(l => l.StartsWith("[TopLeft]") || l.StartsWith("[Center]")).Select(l => l.Trim()).ToArray();
 }

@@ -24,7 +24,7 @@ public class PeerTests
         string output = Host.Run("get NorseSense.Compat.AreaTerrainDisabledBy\nset NorseSense.Compat.AreaTerrainDisabledBy other\npress Keypad0\n" +
             "get NorseSense.Compat.AreaTerrainDisabledBy\n" + Off + "wait 1\nget NorseSense.Compat.AreaTerrainDisabledBy\nreplant\ngive Cultivator 1\ngive Cultivator 0\nreplant\n",
             null, "NorseSense");
-        Assert.Equal(new[] { "", "2ndHoe", "other" }, output.Split('\n').Where(l => l.StartsWith("NorseSense")).Select(l => l.Split(": ")[1]));
+        Assert.Equal(new[] { "", "2ndHoe", "other" }, Host.Lines(output, "NorseSense").Select(l => l.Split(": ")[1]));
         Assert.Contains("replant: none\nreplant: $item_cultivator", output);
     }
 
@@ -45,7 +45,7 @@ public class PeerTests
     public void BuildCameraShowsInTheWindowAndBuildingRefusesTheHoe()
     {
         string output = Host.Run("press Keypad0\nwindow\nset BuildCamera.Plugin.Active true\nwait 1\nwindow\n", null, "valheim.buildcamera");
-        string[] windows = output.Split('\n').Where(l => l.StartsWith("window")).ToArray();
+        string[] windows = Host.Lines(output, "window");
         Assert.EndsWith("Camera facing (dim) | Middle mouse (dim)", windows[0]);
         Assert.EndsWith("Camera facing | Middle mouse", windows[1]);
         string building = Host.Run("give Hoe 0\nset SecondBuild.Api.Building true\npress P\nset SecondBuild.Api.Building false\npress P\npress Keypad0\n", null, "SecondBuild");

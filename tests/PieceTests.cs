@@ -10,7 +10,7 @@ public class PieceTests
     const string Undo = "hold LeftShift\nclick\nrelease LeftShift\n";
 
     static string[] Objects(string output, string name) =>
-        output.Split('\n').Where(l => l.StartsWith("object " + name + " ")).ToArray();
+        Host.Lines(output, "object " + name + " ");
 
     [Fact]
     public void PathenLaysWoodBeamsAlongBothEdgesAndKeepsThem()

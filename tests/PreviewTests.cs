@@ -16,7 +16,7 @@ public class PreviewTests
         Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Triangles)\n", output);
         Assert.Contains("preview: 2ndHoe_Outline 40 points, 2ndHoe_Axis 13 points, 2ndHoe_PreviewGrid 63 vertices (Lines)\n", output);
         // Each drawn vertex: its height (drawn 0.05 m above the ground) and colour, fill at 36 and cut at 44.
-        float[][] drawn = output.Split('\n').Where(l => l.StartsWith("forecast") && l.Contains("colour")).Select(l => l.Split(": ")[1].Replace("colour ", "").Split(' ')
+        float[][] drawn = Host.Lines(output, "forecast").Where(l => l.Contains("colour")).Select(l => l.Split(": ")[1].Replace("colour ", "").Split(' ')
             .Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
         float[] heights = Host.Heights(output);
         Assert.Equal(4, drawn.Length);
@@ -33,7 +33,7 @@ public class PreviewTests
     {
         string output = Host.Run(Hill + "press KeypadDivide\npress KeypadDivide\nwait 15\nmesh 0 38\nheight 0 38\npress KeypadDivide\nwait 15\nmesh 0 38\n" +
             "press KeypadDivide\npress KeypadDivide\npress KeypadDivide\nwait 15\nmesh 0 38\npress Keypad0\npress Keypad0\npress Keypad0\npress Keypad0\npress Keypad0\nwait 15\nmesh 0 38\n");
-        string[] mesh = output.Split('\n').Where(l => l.StartsWith("mesh")).ToArray();
+        string[] mesh = Host.Lines(output, "mesh");
         Assert.Equal("mesh 0 38: render 31.600 collision 31.620 paint 1.00 0.00 0.00", mesh[0]);
         Assert.Contains("height 0 38: 31.620 paint 0.00 0.00 0.00", output);
         Assert.Equal("mesh 0 38: render 31.620 collision 31.620 paint 0.00 0.00 0.00", mesh[1]);
@@ -56,7 +56,7 @@ public class PreviewTests
     public void WindowShowsModesKeysAndValues()
     {
         string output = Host.Run("press Keypad0\nwindow\npress Keypad9\nwindow\npress Keypad0\nwindow\n");
-        string[] windows = output.Split('\n').Where(l => l.StartsWith("window")).ToArray();
+        string[] windows = Host.Lines(output, "window");
         Assert.StartsWith("window: [window] | 2ndHoe: Level Ground | 4 x 6 m |", windows[0]);
         Assert.Contains("Num 9 | To Feet | Target · 0.5 m", windows[0]);
         Assert.Contains("Num - | Drops | Clear Area", windows[0]);

@@ -60,7 +60,7 @@ public class StartTests
         Assert.Contains("Step = 0.6", output);
         // The held Step key's release after a wheel turn doesn't cycle the height mode.
         Assert.Contains("Height mode = Feet", output);
-        var players = output.Split('\n').Where(l => l.StartsWith("player")).ToArray();
+        var players = Host.Lines(output, "player");
         Assert.Equal("player stamina 100 crouching False rotation 0 stone 50", players[1]);
         // An uncaptured notch turns the game's placement.
         Assert.Equal("player stamina 100 crouching False rotation 1 stone 50", players[2]);
@@ -79,7 +79,7 @@ public class StartTests
     {
         string output = Host.Run("press Keypad0\npress Keypad9\nstand 0 30\naim 0 40\nwait 15\nhold LeftControl\nclick\nrelease LeftControl\n" +
             "click\nwindow\nnewworld\nwindow\n");
-        var windows = output.Split('\n').Where(l => l.StartsWith("window")).ToArray();
+        var windows = Host.Lines(output, "window");
         Assert.Contains("Undo: 1 of 10", windows[0]);
         Assert.Contains("2ndHoe height locked at", output);
         Assert.Contains("Undo: 0 of 10", windows[1]);

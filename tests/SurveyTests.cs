@@ -8,7 +8,7 @@ public class SurveyTests
 
     static string Pin(float x, float z) => $"aim {x} {z}\nwait 2\nclick\n";
 
-    static string[] Pins(string output) => output.Split('\n').Where(l => l.StartsWith("object piece_groundtorch_wood")).ToArray();
+    static string[] Pins(string output) => Host.Lines(output, "object piece_groundtorch_wood");
 
     [Fact]
     public void AreaSurveyAppliedLevelsToThePinsAndUndoPutsAllBack()
@@ -35,7 +35,7 @@ public class SurveyTests
             "[General]\nStep = 0\n");
         Assert.Contains("[TopLeft] 2ndHoe survey applied: survey: 1 segment, 4 m wide", output);
         Assert.Equal((World.Ground(0f, 22f) + World.Ground(0f, 30f)) / 2f, Host.Heights(output)[0], 3);
-        Assert.EndsWith("paint 1.00 0.00 0.00", Host.Ground(output)[0]);
+        Assert.EndsWith("paint 1.00 0.00 0.00", Host.Lines(output, "height ")[0]);
     }
 
     [Fact]

@@ -10,7 +10,7 @@ public class UndoTests
     public void UndoPutsHeightsAndPaintBackExactly()
     {
         string output = Host.Run("press Keypad0\nstand 0 30\naim 0 36\nwait 5\ngrid 0 36 4\nclick\ngrid 0 36 4\n" + Undo + "grid 0 36 4\n");
-        string[] ground = Host.Ground(output);
+        string[] ground = Host.Lines(output, "height ");
         Assert.NotEqual(ground.Take(81), ground.Skip(81).Take(81));
         Assert.Equal(ground.Take(81), ground.Skip(162));
         Assert.Equal("[TopLeft] 2ndHoe undo: Level, 0 left", Host.Messages(output).Last());
