@@ -184,7 +184,8 @@ static class Program
         Renderer grid = GameObject.All.Where(g => g.name == "2ndHoe_PreviewGrid").Select(g => g.GetComponent<Renderer>()).FirstOrDefault(r => r.enabled);
         if (!grid) { System.Console.WriteLine(line + "no preview mesh drawn"); return; }
         Mesh mesh = grid.GetComponent<MeshFilter>().sharedMesh;
-        int near = Enumerable.Range(0, mesh.vertexCount).OrderBy(i => Mathf.Abs(mesh.vertices[i].x - F(x)) + Mathf.Abs(mesh.vertices[i].z - F(z))).First();
+        float px = F(x), pz = F(z);
+        int near = Enumerable.Range(0, mesh.vertexCount).OrderBy(i => Mathf.Abs(mesh.vertices[i].x - px) + Mathf.Abs(mesh.vertices[i].z - pz)).First();
         Color c = mesh.colorList[near];
         System.Console.WriteLine(line + string.Format(Inv, "{0:0.000} colour {1:0.00} {2:0.00} {3:0.00}", grid.transform.TransformPoint(mesh.vertices[near]).y, c.r, c.g, c.b));
     }
